@@ -36,17 +36,17 @@ namespace IxreLix {
 
 		private static readonly Guid LocalsFilterGuid = new Guid("{00000000-0000-0000-C000-000000000046}");
 
-		private zz101z owner;
+		private IxreLixPackage owner;
 		// The interval between when we stop in break mode and when we start updating the watches.  Without
 		// this delay we might be picking up stack frame info from even deeper in, or out of, the current
 		// function, which leads to tags stopping and starting flicker.
 		private Timer refreshDelayTimer;
-		private zze7z log = new zze7z();
+		private Logger log = new Logger();
 		private DTE2 dte;
 		private IVsDebugger debugger;
 		private EnvDTE.SolutionEvents solutionEvents;
 		private EnvDTE.DTEEvents dteEvents;
-		private Dictionary<string, zz100z> taggers = new Dictionary<string, zz100z>();
+		private Dictionary<string, IV15Tagger> taggers = new Dictionary<string, IV15Tagger>();
 
 		private string lastPathname;
 		private string lastSourceKey;
@@ -58,9 +58,9 @@ namespace IxreLix {
 		private Guid lastEventGuid;
 		private bool initialized;
 
-		public DebugEventListener(zz101z owner) {
+		public DebugEventListener(IxreLixPackage owner) {
 			this.owner = owner;
-			zz158z.zz18fz();
+			Settings.Load();
 		}
 
 		internal bool IsDarkTheme() {
@@ -83,7 +83,7 @@ namespace IxreLix {
 				return darkMode;
 			}
 			catch (Exception e) {
-				zze7z.zzebz($"Couldn't find Window Text color '{e.ToString()}'");
+				Logger.Log($"Couldn't find Window Text color '{e.ToString()}'");
 			}
 
 			return false;
@@ -119,8 +119,8 @@ namespace IxreLix {
 			if (debugger != null)
 				debugger.AdviseDebugEventCallback(this);
 
-			dte = IxreLixPackage.zz70z.zz74z(typeof(SDTE)) as DTE2;
-			zz1ecz.zz1fbz(dte);
+			dte = Package.GetGlobalService(typeof(SDTE)) as DTE2;
+			Utils.SetDTE(dte);
 			
 			solutionEvents = dte.Events.SolutionEvents;
 			solutionEvents.Opened += this.OnSolutionOpened;
@@ -130,33 +130,33 @@ namespace IxreLix {
 			// Deferred at background priority so the call runs after the current work on this
 			// dispatcher, not inside initialization.
 			System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Background,
-				(Action)(() => zz158z.zz19dz(false, true)) );
+				(Action)(() => Settings.ensureSettings(false, true)) );
 		}
 
 		private void OnBeginShutdown() {
-			if (zz51z.zz54z)
+			if (CrashDialog.emergencyStop)
 				return;
 
 			try {
 				ApplyPendingRefresh();
 			}
 			catch (Exception e) {
-				zz51z.zz67z(e);
+				CrashDialog.ShowCrashDialog_NonFatal(e);
 			}
 		}
 
 		private void OnSolutionOpened() {
-			if (zz51z.zz54z)
+			if (CrashDialog.emergencyStop)
 				return;
 
 			try {
-				zz158z.zz190z();
+				Settings.OnSolutionOpened();
 			} catch (Exception e) {
-				zz51z.zz67z(e);
+				CrashDialog.ShowCrashDialog_NonFatal(e);
 			}
 		}
 
-		internal void RegisterTagger(string pathname, zz100z tagger) {
+		internal void RegisterTagger(string pathname, IV15Tagger tagger) {
 			// Keys are lower-cased so that paths differing only by case map to the same tagger.
 			// Registering a path again replaces the earlier tagger.
 			this.taggers[pathname.ToLower()] = tagger;
@@ -168,13 +168,13 @@ namespace IxreLix {
 
 		
 		internal void RemoveAllTags() {
-			foreach (zz100z tagger in this.taggers.Values)
+			foreach (IV15Tagger tagger in this.taggers.Values)
 				tagger.RemoveAllTags();
 		}
 
 		
 		internal void HardResetAll() {
-			foreach (zz100z tagger in this.taggers.Values)
+			foreach (IV15Tagger tagger in this.taggers.Values)
 				tagger.HardReset();
 		}
 
@@ -188,7 +188,7 @@ namespace IxreLix {
 
 		// We potentially get called a lot of times, and we don't always refresh watches.
 		public int Event(IDebugEngine2 pEngine, IDebugProcess2 pProcess, IDebugProgram2 pProgram, IDebugThread2 pThread, IDebugEvent2 pEvent, ref Guid riidEvent, uint dwAttrib) {
-			zze7z.zzebz($"Debug Event: GUID->{riidEvent}");
+			Logger.Log($"Debug Event: GUID->{riidEvent}");
 			
 			// Any event from another thread drops the remembered thread. Refresh then does nothing
 			// until a breakpoint or break-mode event sets it again.
@@ -196,7 +196,7 @@ namespace IxreLix {
 				this.currentThread = null;
 			
 			// The thread bookkeeping above runs even when this early return is taken.
-			if (zz51z.zz54z)
+			if (CrashDialog.emergencyStop)
 				return 0;
 
 			try {
@@ -209,21 +209,21 @@ namespace IxreLix {
 					this.currentThread = pThread;
 					this.lastEventGuid = riidEvent;
 					
-					// Watches update only when there is a thread, zz158z.zz15cz is set,
-					// zz158z.zz16cz is not set, and at least one tagger is registered.
-					if (this.currentThread != null && zz158z.zz15cz && !zz158z.zz16cz && this.taggers.Count > 0) {
+					// Watches update only when there is a thread, Settings.isEnabled is set,
+					// Settings.isExpired is not set, and at least one tagger is registered.
+					if (this.currentThread != null && Settings.isEnabled && !Settings.isExpired && this.taggers.Count > 0) {
 						var stopwatch = Stopwatch.StartNew();
 						int result = this.UpdateWatches(this.currentThread);
-						zze7z.zzebz($"Backgrounded=>{stopwatch.ElapsedMilliseconds}ms");
+						Logger.Log($"Backgrounded=>{stopwatch.ElapsedMilliseconds}ms");
 						return result;
 					}
 				} 
 			} catch (Exception ex) {
-				zze7z.zzebz(String.Format($"GUID=>{riidEvent} for some reason; breaking on entering break mode"));
-				zz51z.zz67z(ex);
+				Logger.Log(String.Format($"GUID=>{riidEvent} for some reason; breaking on entering break mode"));
+				CrashDialog.ShowCrashDialog_NonFatal(ex);
 			}
 			finally {
-				zze7z.zzebz($"<=Debug Event: GUID->{riidEvent}");
+				Logger.Log($"<=Debug Event: GUID->{riidEvent}");
 			}
 			// Returns 0 (S_OK) to the debugger in every path, including when an exception is
 			// caught.
@@ -231,11 +231,11 @@ namespace IxreLix {
 		}
 
 		private static void ApplyPendingRefresh() {
-			// The pending flag is cleared only after zz19dz returns. If zz19dz throws, the flag
+			// The pending flag is cleared only after ensureSettings returns. If ensureSettings throws, the flag
 			// stays set and the refresh is attempted again next time.
-			if (zz158z.zz16ez) {
-				zz158z.zz19dz(true, false);
-				zz158z.zz16ez = false;
+			if (Settings.valueShown) {
+				Settings.ensureSettings(true, false);
+				Settings.valueShown = false;
 			}
 		}
 		#endregion
@@ -248,7 +248,7 @@ namespace IxreLix {
 		}
 
 		private void OnRefreshDelayTimerTick(object sender, EventArgs e) {
-			if (zz51z.zz54z)
+			if (CrashDialog.emergencyStop)
 				return;
 
 			try {
@@ -257,13 +257,13 @@ namespace IxreLix {
 				this.refreshDelayTimer.Enabled = false;
 				this.Refresh();
 			} catch (Exception ex) {
-				zz51z.zz67z(ex);
+				CrashDialog.ShowCrashDialog_NonFatal(ex);
 			}
 		}
 
 		
 		internal void Refresh() {
-			if (this.currentThread != null && zz158z.zz15cz && !zz158z.zz16cz)
+			if (this.currentThread != null && Settings.isEnabled && !Settings.isExpired)
 				this.UpdateWatches(this.currentThread);
 		}
 		
@@ -298,7 +298,7 @@ namespace IxreLix {
 			IDebuggerInternalAdapter asAdapter = VersionSpecificAdapterFactory.AdaptDebuggerInternal(this.debugger);
 
 			if (asAdapter.CurrentStackFrame == null) {
-				zze7z.zzebz("bugger came from somewhere that isn't ready ahhhhhhhhhhhhhhhh");
+				Logger.Log("bugger came from somewhere that isn't ready ahhhhhhhhhhhhhhhh");
 				return 0;
 			}
 			
@@ -308,7 +308,7 @@ namespace IxreLix {
 			var expressionResult = stackFrame.GetExpressionContext(out expressionContext);
 			
 			if (expressionResult != VSConstants.S_OK) {
-				zze7z.zzebz("Bwach");
+				Logger.Log("Bwach");
 				return 0;
 			}
 			
@@ -316,7 +316,7 @@ namespace IxreLix {
 			var codeResult = stackFrame.GetCodeContext(out codeContext);
 
 			if (codeResult != VSConstants.S_OK) {
-				zze7z.zzebz("oh no");
+				Logger.Log("oh no");
 				return 0;
 			}
 
@@ -325,7 +325,7 @@ namespace IxreLix {
 				contextInfo);
 
 			if (getInfoResult != VSConstants.S_OK) {
-				zze7z.zzebz("whyy");
+				Logger.Log("whyy");
 				return 0;
 			}
 
@@ -341,13 +341,13 @@ namespace IxreLix {
 			// below.
 			if (codeContext.GetDocumentContext(out documentContext) != VSConstants.S_OK || documentContext == null) {
 				// I've seen this call fail when in .js (a) real js or (b) typescript debugging
-				zze7z.zzebz("Coundn't get doc context i guess");
+				Logger.Log("Coundn't get doc context i guess");
 			} else {
 				// get line numbers context
 				var textPositionsResult = documentContext.GetStatementRange(textPositionBeg, textPositionEnd);
 
 				if (textPositionsResult != VSConstants.S_OK) {
-					zze7z.zzebz("cgetstatementrange fail");
+					Logger.Log("cgetstatementrange fail");
 					return 0;
 				}
 				
@@ -355,13 +355,13 @@ namespace IxreLix {
 				var gotName = documentContext.GetName(enum_GETNAME_TYPE.GN_FILENAME, out pathname);
 				
 				if (gotName != VSConstants.S_OK) {
-					zze7z.zzebz("oh dear");
+					Logger.Log("oh dear");
 					return 0;
 				}
 			}
 			
 			// Find tagger
-			zz100z tagger = null;
+			IV15Tagger tagger = null;
 			string newTagSourceDetectString = null;
 			
 			if (pathname != null)
@@ -386,7 +386,7 @@ namespace IxreLix {
 					if (this.lastEventGuid == BreakModeEnterEventGuid || this.lastEventGuid == BreakModeExitEventGuid) {
 						tagger.OnExitBreakMode();
 					} else {
-						zzdez[] arguments = tagger.WantsLocals() ? this.GetLocals(stackFrame) : new zzdez[0];
+						LocalVariable[] arguments = tagger.WantsLocals() ? this.GetLocals(stackFrame) : new LocalVariable[0];
 
 						tagger.OnExpressionsDirty(
 							textPositionBeg[0].dwLine, textPositionBeg[0].dwColumn, expressionContext, arguments);
@@ -401,10 +401,10 @@ namespace IxreLix {
 			return 0;
 		}
 
-		private zzdez[] GetLocals(IDebugStackFrame2 stackFrame) {
+		private LocalVariable[] GetLocals(IDebugStackFrame2 stackFrame) {
 			uint fetched = 0;
 			
-			zzdez[] arguments;
+			LocalVariable[] arguments;
 			
 			IEnumDebugPropertyInfo2 enumDebugPropertyInfo2;
 				
@@ -420,31 +420,31 @@ namespace IxreLix {
 			hr = stackFrame2.EnumProperties(dwFields, (uint)dwTimeout, ref guidFilter, 1000, out pceltFetched, out enumDebugPropertyInfo2);
 
 			if (hr != 0) {
-				zze7z.zzebz(string.Format("Couldn't get enumerate locals {0}", hr));
-				return new zzdez[0];
+				Logger.Log(string.Format("Couldn't get enumerate locals {0}", hr));
+				return new LocalVariable[0];
 			}
 
 			uint numProperties;
 			if (enumDebugPropertyInfo2.GetCount(out numProperties) != 0) {
-				zze7z.zzebz("Couldn't enumdebugpropinfogetcount.");
-				return new zzdez[0];
+				Logger.Log("Couldn't enumdebugpropinfogetcount.");
+				return new LocalVariable[0];
 			}
 
 			// Sized from GetCount. Only the fetched entries are copied out, so if fewer come back
 			// the result is shorter.
 			var properties = new DEBUG_PROPERTY_INFO[(int) numProperties];
 			if (enumDebugPropertyInfo2.Next(numProperties, properties, out fetched) != 0) {
-				zze7z.zzebz("Couldn't en enumdebughproppinfogetnext");
-				return new zzdez[0];
+				Logger.Log("Couldn't en enumdebughproppinfogetnext");
+				return new LocalVariable[0];
 			}
 			
-			arguments = new zzdez[fetched];
+			arguments = new LocalVariable[fetched];
 			for (int i = 0; i < fetched; i++) {
 				var property = properties[i];
-				arguments[i] = new zzdez();
-				arguments[i].zzdfz = property.bstrName;
+				arguments[i] = new LocalVariable();
+				arguments[i].name = property.bstrName;
 				// Only the type name's suffix is checked. A null type name gives false.
-				arguments[i].zze0z = property.bstrType != null && property.bstrType.EndsWith("Func");
+				arguments[i].isArray = property.bstrType != null && property.bstrType.EndsWith("Func");
 			}
 
 			return arguments;

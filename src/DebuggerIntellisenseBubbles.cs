@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using IxreLix.ExtensionMethods;
 using KeystrokeIsolator;
 
 namespace IxreLix
@@ -41,14 +40,14 @@ namespace IxreLix
         /// This one object is overwritten for every hover and passed to SetPopupValue, so it must
         /// not be stored elsewhere.
         /// </summary>
-        zz1a1z _valueCurrentlyOpenInPopup = new zz1a1z("", "", "");
+        ValueAndType _valueCurrentlyOpenInPopup = new ValueAndType("", "", "");
         Rect bubbleBounds;
         DateTime _startTime;
         DispatcherTimer _timer, _closeTimer;
         BubblePopup _popupCurrentlyOpen;
         string _windowOpenScope = "";
         List<BubblePopup> popupBubblesOpen = new List<BubblePopup>();
-        internal Dictionary<string, zz1a1z> WatchableExpressionValues = new Dictionary<string, zz1a1z>();
+        internal Dictionary<string, ValueAndType> WatchableExpressionValues = new Dictionary<string, ValueAndType>();
 
         DebuggerIntellisenseBubbles()
         {
@@ -70,15 +69,15 @@ namespace IxreLix
         /// ignored. The bubble must be attached to a presentation source, or PointToScreen would
         /// throw.
         /// </summary>
-        internal void ShowPopupForBubble(zz8cz bubble, bool bypass_timer)
+        internal void ShowPopupForBubble(ValueTagBorder bubble, bool bypass_timer)
         {
             if (_popupCurrentlyOpen != null || PresentationSource.FromVisual(bubble) == null)
                 return;
-            _identifierCurrentlyOpenInPopup = bubble.zz8dz._identifier;
+            _identifierCurrentlyOpenInPopup = bubble.payload._identifier;
             // The shared value object is mutated in place rather than replaced.
-            _valueCurrentlyOpenInPopup.value = bubble.zz8dz._value;
-            _valueCurrentlyOpenInPopup.zz1a2z = bubble.zz8dz._fullValue;
-            _valueCurrentlyOpenInPopup.type = bubble.zz8dz._type;
+            _valueCurrentlyOpenInPopup.value = bubble.payload._value;
+            _valueCurrentlyOpenInPopup.fullValue = bubble.payload._fullValue;
+            _valueCurrentlyOpenInPopup.type = bubble.payload._type;
             // The screen bounds are captured now, so later popup placement and the close-distance
             // check use where the bubble was at hover time.
             System.Windows.Point topLeft = bubble.PointToScreen(new System.Windows.Point(0, 0));
@@ -98,7 +97,7 @@ namespace IxreLix
             _timer.Start();
         }
 
-        internal void CancelPopupForBubble(zz8cz bubble)
+        internal void CancelPopupForBubble(ValueTagBorder bubble)
         {
             // This only stops a pending open. A popup already shown stays until the close timer
             // finds the cursor far enough away.
@@ -109,14 +108,14 @@ namespace IxreLix
         /// Unpinned popups whose identifier is not in values are left untouched. A user-entered
         /// popup is counted as visible even when no value arrived, so it is not recreated below.
         /// </summary>
-        internal void UpdateValues(Dictionary<string, zz1a1z> values)
+        internal void UpdateValues(Dictionary<string, ValueAndType> values)
         {
             var valuesStillVisible = new Dictionary<string, bool>();
             // ToArray is needed because ClosePopup removes items from popupBubblesOpen while this
             // loop runs.
             foreach (var popup in popupBubblesOpen.ToArray())
             {
-                zz1a1z valueAndType;
+                ValueAndType valueAndType;
                 if (values.TryGetValue(popup.Identifier, out valueAndType))
                     if (valueAndType.value == "")
                         if (popup.IsUserEntered)
@@ -134,7 +133,7 @@ namespace IxreLix
                         var easingFunction = new SineEase() { EasingMode = EasingMode.EaseInOut };
                         // The background flashes from one colour back to the normal one over 0.4 s
                         // to show that the value was refreshed.
-                        var backgroundChangeAnimation = new ColorAnimation() { EasingFunction = easingFunction, From = zz97z.zz9dz.Color, To = zz97z.zza2z.Color, Duration = new Duration(TimeSpan.FromSeconds(0.4)), BeginTime = -TimeSpan.FromSeconds(0) };
+                        var backgroundChangeAnimation = new ColorAnimation() { EasingFunction = easingFunction, From = InlineWatchAdornment._newValueBrush.Color, To = InlineWatchAdornment._desatBackgroundBrush.Color, Duration = new Duration(TimeSpan.FromSeconds(0.4)), BeginTime = -TimeSpan.FromSeconds(0) };
                         popup.ValueTextBox.Background.BeginAnimation(SolidColorBrush.ColorProperty, backgroundChangeAnimation);
                     }
                 else
@@ -143,7 +142,7 @@ namespace IxreLix
             Dictionary<string, PinnedPopup> thisScopesPopups;
             // Pinned popups are restored only for the current scope. An empty scope never restores
             // anything.
-            if (!string.IsNullOrEmpty(_windowOpenScope) && zz158z.zz16bz.TryGetValue(_windowOpenScope, out thisScopesPopups))
+            if (!string.IsNullOrEmpty(_windowOpenScope) && Settings.pinnedPopups.TryGetValue(_windowOpenScope, out thisScopesPopups))
             {
                 foreach (var kvp in thisScopesPopups)
                 {
@@ -153,7 +152,7 @@ namespace IxreLix
                     // twice.
                     if (!valuesStillVisible.ContainsKey(identifier))
                     {
-                        zz1a1z valueAndType = null;
+                        ValueAndType valueAndType = null;
                         // The && binds tighter than ||. A user-entered pin opens even without a
                         // value, and valueAndType may then be null, which SetPopupValue turns into
                         // the placeholder.
@@ -187,7 +186,7 @@ namespace IxreLix
 
         internal void SetScope(string sourcePathname, string scopeName)
         {
-            _windowOpenScope = zz1ecz.zz1ffz(sourcePathname, scopeName);
+            _windowOpenScope = Utils.buildScope(sourcePathname, scopeName);
         }
 
         internal string GetScope()
@@ -212,9 +211,9 @@ namespace IxreLix
 
         void Timer_Tick(object sender, EventArgs e)
         {
-            // Every handler returns early while zz51z.zz54z is set. Exceptions go to zz51z.zz67z
+            // Every handler returns early while CrashDialog.emergencyStop is set. Exceptions go to CrashDialog.ShowCrashDialog_NonFatal
             // instead of escaping to the dispatcher.
-            if (zz51z.zz54z) return;
+            if (CrashDialog.emergencyStop) return;
 
             try
             {
@@ -222,7 +221,7 @@ namespace IxreLix
             }
             catch (Exception ex)
             {
-                zz51z.zz67z(ex);
+                CrashDialog.ShowCrashDialog_NonFatal(ex);
             }
         }
 
@@ -264,7 +263,7 @@ namespace IxreLix
                 ShowInTaskbar = false,
                 ShowActivated = false,
                 SizeToContent = SizeToContent.Height,
-                Owner = zz1ecz.zz20cz(),
+                Owner = Utils.GetWpfMainWindow(),
                 AllowsTransparency = true,
                 Background = new SolidColorBrush(Colors.Transparent),
             };
@@ -276,7 +275,7 @@ namespace IxreLix
 
         void popup_LocationChanged(object sender, EventArgs e)
         {
-            if (zz51z.zz54z) return;
+            if (CrashDialog.emergencyStop) return;
 
             try
             {
@@ -284,20 +283,20 @@ namespace IxreLix
             }
             catch (Exception ex)
             {
-                zz51z.zz67z(ex);
+                CrashDialog.ShowCrashDialog_NonFatal(ex);
             }
         }
 
         private void popup_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            if (zz51z.zz54z) return;
+            if (CrashDialog.emergencyStop) return;
             try
             {
                 SavePinnedPopupBounds(sender as BubblePopup);
             }
             catch (Exception ex)
             {
-                zz51z.zz67z(ex);
+                CrashDialog.ShowCrashDialog_NonFatal(ex);
             }
         }
 
@@ -307,14 +306,14 @@ namespace IxreLix
             if (popup.IsPinned && !string.IsNullOrEmpty(_windowOpenScope))
             {
                 // load preferences, update, save
-                zz158z.zz18fz();
+                Settings.Load();
                 // Only an existing entry is updated. A popup pinned without a stored entry, such
                 // as one pinned while the scope was empty, is not added here.
-                if (zz158z.zz16bz.ContainsKey(_windowOpenScope) && zz158z.zz16bz[_windowOpenScope].ContainsKey(popup.Identifier))
+                if (Settings.pinnedPopups.ContainsKey(_windowOpenScope) && Settings.pinnedPopups[_windowOpenScope].ContainsKey(popup.Identifier))
                 {
-                    var pinnedPopup = zz158z.zz16bz[_windowOpenScope][popup.Identifier];
+                    var pinnedPopup = Settings.pinnedPopups[_windowOpenScope][popup.Identifier];
                     CopyPopupBounds(popup, pinnedPopup);
-                    zz158z.zz18ez();
+                    Settings.Save();
                 }
             }
 
@@ -325,8 +324,8 @@ namespace IxreLix
             // Pinning frees the hover slot so a new hover popup can open. Unpinning takes the slot
             // only if it is empty, so two unpinned popups can exist for a while.
             popup.IsPinned = pinned;
-            (popup.PinButton.Content as System.Windows.Controls.TextBlock).Background = pinned ? zz97z.zza2z : zz97z.zza3z;
-            (popup.PinButton.Content as System.Windows.Controls.TextBlock).Foreground = pinned ? zz97z.zz9bz : new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 0, 0));
+            (popup.PinButton.Content as System.Windows.Controls.TextBlock).Background = pinned ? InlineWatchAdornment._desatBackgroundBrush : InlineWatchAdornment._desatNewValueBrush;
+            (popup.PinButton.Content as System.Windows.Controls.TextBlock).Foreground = pinned ? InlineWatchAdornment._textBrush : new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 0, 0));
             // Manual sizing keeps the user's or stored width and height. Unpinned popups grow to
             // fit their value.
             popup.SizeToContent = pinned ? SizeToContent.Manual : SizeToContent.Height;
@@ -338,11 +337,11 @@ namespace IxreLix
                 {
                     var pinnedPopup = new PinnedPopup() { scope = _windowOpenScope, identifier = popup.Identifier, isUserEntered = popup.IsUserEntered };
                     CopyPopupBounds(popup, pinnedPopup);
-                    zz158z.zz18fz();
+                    Settings.Load();
                     // The scope's dictionary is created if missing. The entry is keyed by
                     // identifier, so pinning the same identifier again replaces the earlier entry.
-                    zz158z.zz16bz.GetOrAdd(_windowOpenScope, zz158z.zz18dz)[popup.Identifier] = pinnedPopup;
-                    zz158z.zz18ez();
+                    Settings.pinnedPopups.GetOrAdd(_windowOpenScope, Settings.PinnedPopupDictionaryFactory)[popup.Identifier] = pinnedPopup;
+                    Settings.Save();
                 }
             }
 
@@ -368,17 +367,17 @@ namespace IxreLix
 
         void RemovePinnedPopup(BubblePopup popup)
         {
-            zz158z.zz18fz();
-            if (!string.IsNullOrEmpty(_windowOpenScope) && zz158z.zz16bz.ContainsKey(_windowOpenScope))
+            Settings.Load();
+            if (!string.IsNullOrEmpty(_windowOpenScope) && Settings.pinnedPopups.ContainsKey(_windowOpenScope))
             {
                 // The entry is removed by the popup's current identifier. Removing an identifier
                 // that is not present does nothing, and no save happens when the scope is unknown.
-                zz158z.zz16bz[_windowOpenScope].Remove(popup.Identifier);
-                zz158z.zz18ez();
+                Settings.pinnedPopups[_windowOpenScope].Remove(popup.Identifier);
+                Settings.Save();
             }
         }
 
-        void SetPopupValue(BubblePopup popup, zz1a1z valueAndType, PopupDPI popupDPI)
+        void SetPopupValue(BubblePopup popup, ValueAndType valueAndType, PopupDPI popupDPI)
         {
             string value;
             string fullValue;
@@ -386,13 +385,13 @@ namespace IxreLix
             if (valueAndType != null)
             {
                 value = valueAndType.value;
-                fullValue = valueAndType.zz1a2z;
+                fullValue = valueAndType.fullValue;
                 type = valueAndType.type;
             }
             else
             {
-                value = zzd1z.zz1af4zz("IW5n Wm9aYmVaW2VeIg..");
-                fullValue = zzd1z.zz1af4zz("IW5nWm9aYmVaW2VeIg..");
+                value = Licensing.zz1af4zz("IW5n Wm9aYmVaW2VeIg..");
+                fullValue = Licensing.zz1af4zz("IW5nWm9aYmVaW2VeIg..");
                 type = "";
             }
             // The unformatted text is kept so the width rule below is based on the value alone,
@@ -402,15 +401,15 @@ namespace IxreLix
             {
                 // int conversions
                 var typeName = type;
-                var strippedTypeName = typeName.Replace(zzd1z.zz1af4zz("GQ.."), "");
+                var strippedTypeName = typeName.Replace(Licensing.zz1af4zz("GQ.."), "");
                 var valueStr = origFullValue;
                 // Only types passing these suffix checks have a leading match and surrounding
                 // braces trimmed before parsing.
-                if (strippedTypeName.EndsWith(zzd1z.zz1af4zz("I w..")) && !strippedTypeName.EndsWith(zzd1z.zz1af4zz("IyM.")) && strippedTypeName != zzd1z.zz1af4zz("XGFaayM."))
+                if (strippedTypeName.EndsWith(Licensing.zz1af4zz("I w..")) && !strippedTypeName.EndsWith(Licensing.zz1af4zz("IyM.")) && strippedTypeName != Licensing.zz1af4zz("XGFaayM."))
                 {
                     typeName = typeName.Trim('*', ' ');
 
-                    var match = zz1ecz.zz1f6z.Match(valueStr);
+                    var match = Utils.leadingPointerRegex.Match(valueStr);
                     string guid = "";
                     if (match.Success)
                     {
@@ -419,59 +418,59 @@ namespace IxreLix
                         // can be parsed.
                         valueStr = valueStr.Substring(guid.Length).Trim();
                     }
-                    if (value.StartsWith(zzd1z.zz1af4zz("dA..")) && value.EndsWith(zzd1z.zz1af4zz("dg..")))
+                    if (value.StartsWith(Licensing.zz1af4zz("dA..")) && value.EndsWith(Licensing.zz1af4zz("dg..")))
                         valueStr = valueStr.TrimStart('{', ' ').TrimEnd('}', ' ');
                 }
 
-                if (typeName == zzd1z.zz1af4zz("bGFoa 20.") || typeName == zzd1z.zz1af4zz("bGFoa20ZYmdt"))
+                if (typeName == Licensing.zz1af4zz("bGFoa 20.") || typeName == Licensing.zz1af4zz("bGFoa20ZYmdt"))
                 {
                     // With the hex prefix, the first two characters are dropped and the separator
                     // is removed before a base-16 parse. Otherwise the value is parsed as decimal.
-                    var intVal = valueStr.StartsWith(zzd1z.zz1af4zz("K XE.")) ?
-                        Convert.ToInt16(valueStr.Substring(2).Replace(zzd1z.zz1af4zz("WQ.."), ""), 16)
+                    var intVal = valueStr.StartsWith(Licensing.zz1af4zz("K XE.")) ?
+                        Convert.ToInt16(valueStr.Substring(2).Replace(Licensing.zz1af4zz("WQ.."), ""), 16)
                         : short.Parse(valueStr);
-                    fullValue += string.Format(zzd1z.zz1af4zz("A wM9XlxiZlpl MwJ 0K TNd d g NBXnEzAilxdCkzc XYDSFxtWmUzAil0KnY DO2JnWmtyMwJ0K3Y."), intVal, Convert.ToString(intVal, 8), zz1ecz.zz201z(Convert.ToString(intVal, 2)));
+                    fullValue += string.Format(Licensing.zz1af4zz("A wM9XlxiZlpl MwJ 0K TNd d g NBXnEzAilxdCkzc XYDSFxtWmUzAil0KnY DO2JnWmtyMwJ0K3Y."), intVal, Convert.ToString(intVal, 8), Utils.breakUpBinary(Convert.ToString(intVal, 2)));
                 }
-                else if (typeName == zzd1z.zz1af4zz("Ymdt"))
+                else if (typeName == Licensing.zz1af4zz("Ymdt"))
                 {
-                    var intVal = valueStr.StartsWith(zzd1z.zz1af4zz("K XE.")) ?
-                         Convert.ToInt32(valueStr.Substring(2).Replace(zzd1z.zz1af4zz("WQ.."), ""), 16)
+                    var intVal = valueStr.StartsWith(Licensing.zz1af4zz("K XE.")) ?
+                         Convert.ToInt32(valueStr.Substring(2).Replace(Licensing.zz1af4zz("WQ.."), ""), 16)
                          : int.Parse(valueStr);
-                    fullValue += string.Format(zzd1z.zz1af4zz("AwM9XlxiZlplMwJ0 KTNd dgNBXn EzAilx dCkzcXYD SFx tWmUzAil0K nYDO2JnWmtyMwJ0K3Y."), intVal, Convert.ToString(intVal, 8), zz1ecz.zz201z(Convert.ToString(intVal, 2)));
+                    fullValue += string.Format(Licensing.zz1af4zz("AwM9XlxiZlplMwJ0 KTNd dgNBXn EzAilx dCkzcXYD SFx tWmUzAil0K nYDO2JnWmtyMwJ0K3Y."), intVal, Convert.ToString(intVal, 8), Utils.breakUpBinary(Convert.ToString(intVal, 2)));
                 }
-                else if (typeName == zzd1z.zz1af4zz("ZWhn YA..") || typeName == zzd1z.zz1af4zz("ZWhnYBliZ20.") || typeName == zzd1z.zz1af4zz("ZWhnYBl laGdg") || typeName == zzd1z.zz1af4zz("ZWhnYBl l aGdgGWJnbRk.") || typeName == zzd1z.zz1af4zz("WFhiZ2 0vLQ.."))
+                else if (typeName == Licensing.zz1af4zz("ZWhn YA..") || typeName == Licensing.zz1af4zz("ZWhnYBliZ20.") || typeName == Licensing.zz1af4zz("ZWhnYBl laGdg") || typeName == Licensing.zz1af4zz("ZWhnYBl l aGdgGWJnbRk.") || typeName == Licensing.zz1af4zz("WFhiZ2 0vLQ.."))
                 {
-                    var intVal = valueStr.StartsWith(zzd1z.zz1af4zz("KXE.")) ?
-                         Convert.ToInt64(valueStr.Substring(2).Replace(zzd1z.zz1af4zz("WQ.."), ""), 16)
+                    var intVal = valueStr.StartsWith(Licensing.zz1af4zz("KXE.")) ?
+                         Convert.ToInt64(valueStr.Substring(2).Replace(Licensing.zz1af4zz("WQ.."), ""), 16)
                          : long.Parse(valueStr);
-                    fullValue += string.Format(zzd1z.zz1af4zz("AwM9X l x iZ lp lMwJ0KTNddgN BXn EzA i lx dCkzcXYDSFxtWmU zAil0KnYDO2JnWmtyMwJ0K3Y."), intVal, Convert.ToString(intVal, 8), zz1ecz.zz201z(Convert.ToString(intVal, 2)));
+                    fullValue += string.Format(Licensing.zz1af4zz("AwM9X l x iZ lp lMwJ0KTNddgN BXn EzA i lx dCkzcXYDSFxtWmU zAil0KnYDO2JnWmtyMwJ0K3Y."), intVal, Convert.ToString(intVal, 8), Utils.breakUpBinary(Convert.ToString(intVal, 2)));
                 }
-                else if (typeName == zzd1z.zz1af4zz("bmdsYmBnXl0Z b GFoa20.") || typeName == zzd1z.zz1af4zz("bmdsYmB nX l 0ZbGF oa20ZYmdt"))
+                else if (typeName == Licensing.zz1af4zz("bmdsYmBnXl0Z b GFoa20.") || typeName == Licensing.zz1af4zz("bmdsYmB nX l 0ZbGF oa20ZYmdt"))
                 {
-                    var intVal = valueStr.StartsWith(zzd1z.zz1af4zz("KXE.")) ?
-                         Convert.ToUInt16(valueStr.Substring(2).Replace(zzd1z.zz1af4zz("WQ.."), ""), 16)
+                    var intVal = valueStr.StartsWith(Licensing.zz1af4zz("KXE.")) ?
+                         Convert.ToUInt16(valueStr.Substring(2).Replace(Licensing.zz1af4zz("WQ.."), ""), 16)
                          : ushort.Parse(valueStr);
                     // Convert.ToString with a base has no unsigned overloads, so the value is
                     // reinterpreted as signed with the same bits. For example, 65535 becomes
                     // (short)-1, giving octal 177777 and sixteen 1s in binary.
-                    fullValue += string.Format(zzd1z.zz1af4zz("AwM 9XlxiZlp lMwJ0KTNddgNBXnEzAilxd CkzcX YDSFxtW mU zAil0KnYDO2JnWmtyMwJ0K3Y."), intVal, Convert.ToString((short)intVal, 8), zz1ecz.zz201z(Convert.ToString((short)intVal, 2)));
+                    fullValue += string.Format(Licensing.zz1af4zz("AwM 9XlxiZlp lMwJ0KTNddgNBXnEzAilxd CkzcX YDSFxtW mU zAil0KnYDO2JnWmtyMwJ0K3Y."), intVal, Convert.ToString((short)intVal, 8), Utils.breakUpBinary(Convert.ToString((short)intVal, 2)));
                 }
-                else if (typeName == zzd1z.zz1af4zz("bmds YmB nX l0ZYmdt"))
+                else if (typeName == Licensing.zz1af4zz("bmds YmB nX l0ZYmdt"))
                 {
-                    var intVal = valueStr.StartsWith(zzd1z.zz1af4zz("KXE.")) ?
-                         Convert.ToUInt32(valueStr.Substring(2).Replace(zzd1z.zz1af4zz("WQ.."), ""), 16)
+                    var intVal = valueStr.StartsWith(Licensing.zz1af4zz("KXE.")) ?
+                         Convert.ToUInt32(valueStr.Substring(2).Replace(Licensing.zz1af4zz("WQ.."), ""), 16)
                          : uint.Parse(valueStr);
                     // This is the same reinterpretation for 32 bits: 4294967295 becomes (int)-1.
-                    fullValue += string.Format(zzd1z.zz1af4zz("AwM9XlxiZlplMwJ0 KTN ddgNBXnEz Ailx dCk zcXYDSFxtWmUzA il0KnYDO 2JnWmtyMwJ0K3Y."), intVal, Convert.ToString((int)intVal, 8), zz1ecz.zz201z(Convert.ToString((int)intVal, 2)));
+                    fullValue += string.Format(Licensing.zz1af4zz("AwM9XlxiZlplMwJ0 KTN ddgNBXnEz Ailx dCk zcXYDSFxtWmUzA il0KnYDO 2JnWmtyMwJ0K3Y."), intVal, Convert.ToString((int)intVal, 8), Utils.breakUpBinary(Convert.ToString((int)intVal, 2)));
                 }
-                else if (typeName == zzd1z.zz1af4zz("bm dsYmBnXl 0ZZWhnYA..") || typeName == zzd1z.zz1af4zz("bmdsYmBn Xl0Z ZW h nY BliZ20.") || typeName == zzd1z.zz1af4zz("b mdsYmBnXl0ZWF hiZ20vLQ.."))
+                else if (typeName == Licensing.zz1af4zz("bm dsYmBnXl 0ZZWhnYA..") || typeName == Licensing.zz1af4zz("bmdsYmBn Xl0Z ZW h nY BliZ20.") || typeName == Licensing.zz1af4zz("b mdsYmBnXl0ZWF hiZ20vLQ.."))
                 {
-                    var intVal = valueStr.StartsWith(zzd1z.zz1af4zz("KXE.")) ?
-                         Convert.ToUInt64(valueStr.Substring(2).Replace(zzd1z.zz1af4zz("WQ.."), ""), 16)
+                    var intVal = valueStr.StartsWith(Licensing.zz1af4zz("KXE.")) ?
+                         Convert.ToUInt64(valueStr.Substring(2).Replace(Licensing.zz1af4zz("WQ.."), ""), 16)
                          : ulong.Parse(valueStr);
                     // This is the same reinterpretation for 64 bits. The decimal and hex parts
                     // still use the unsigned value.
-                    fullValue += string.Format(zzd1z.zz1af4zz("Aw M9X lxi Zlp lMw J0KTN ddgNBXnEzAil x dCk zcXY DS Fxt Wm UzAil0KnYDO2JnWmtyMwJ0K3Y."), intVal, Convert.ToString((long)intVal, 8), zz1ecz.zz201z(Convert.ToString((long)intVal, 2)));
+                    fullValue += string.Format(Licensing.zz1af4zz("Aw M9X lxi Zlp lMw J0KTN ddgNBXnEzAil x dCk zcXY DS Fxt Wm UzAil0KnYDO2JnWmtyMwJ0K3Y."), intVal, Convert.ToString((long)intVal, 8), Utils.breakUpBinary(Convert.ToString((long)intVal, 2)));
                 }
             }
             catch (FormatException) { }
@@ -507,7 +506,7 @@ namespace IxreLix
 
         void CloseTimer_Tick(object sender, EventArgs e)
         {
-            if (zz51z.zz54z) return;
+            if (CrashDialog.emergencyStop) return;
             try
             {
                 // ToArray is used because ClosePopup removes entries during the loop.
@@ -527,13 +526,13 @@ namespace IxreLix
                     // The popup closes only when the cursor is more than 50 from the popup and
                     // more than 25 from the original bubble, so moving between the two keeps it
                     // open.
-                    if (zz1ecz.zz20ez(winBounds, new System.Windows.Point(p.X, p.Y)) > 50 && zz1ecz.zz20ez(bubbleBounds, new System.Windows.Point(p.X, p.Y)) > 25)
+                    if (Utils.distance(winBounds, new System.Windows.Point(p.X, p.Y)) > 50 && Utils.distance(bubbleBounds, new System.Windows.Point(p.X, p.Y)) > 25)
                         ClosePopup(popup);
                 }
             }
             catch (Exception ex)
             {
-                zz51z.zz67z(ex);
+                CrashDialog.ShowCrashDialog_NonFatal(ex);
             }
         }
 
@@ -570,8 +569,8 @@ namespace IxreLix
                 this.PreviewKeyDown += Popup_PreviewKeyDown;
                 // The black foreground under this condition keeps the identifier and buttons
                 // readable against the theme colours.
-                Brush foreground = IxreLixPackage.zz70z.zz76z() ? new SolidColorBrush(Colors.Black) : zz97z.zz9bz;
-                var border = new Border() { BorderBrush = zz97z.zz9ez, BorderThickness = new Thickness(1), Background = zz97z.zza2z, CornerRadius = new CornerRadius(3) };
+                Brush foreground = PackageImpl.Instance.deriveIsDarkEditor() ? new SolidColorBrush(Colors.Black) : InlineWatchAdornment._textBrush;
+                var border = new Border() { BorderBrush = InlineWatchAdornment._borderBrush, BorderThickness = new Thickness(1), Background = InlineWatchAdornment._desatBackgroundBrush, CornerRadius = new CornerRadius(3) };
                 IdentifierTextBox = new TextBox
                 {
                     IsReadOnly = true,
@@ -581,10 +580,10 @@ namespace IxreLix
                     AcceptsReturn = true,
                     TextWrapping = TextWrapping.NoWrap,
                     Padding = new Thickness(5, 3, 5, 3),
-                    FontFamily = new FontFamily(zzd1z.zz1af4zz("PFpl YltrYg..")),
+                    FontFamily = new FontFamily(Licensing.zz1af4zz("PFpl YltrYg..")),
                     FontSize = 14,
                     Foreground = foreground,
-                    Background = zz97z.zza3z,
+                    Background = InlineWatchAdornment._desatNewValueBrush,
                     Cursor = Cursors.Arrow,
                     BorderThickness = new Thickness(0),
                     VerticalScrollBarVisibility = ScrollBarVisibility.Hidden,
@@ -595,13 +594,13 @@ namespace IxreLix
                 IdentifierTextBox.PreviewKeyDown += IdentifierTextBox_PreviewKeyDown;
                 IdentifierTextBox.LostKeyboardFocus += IdentifierTextBox_LostKeyboardFocus;
                 DockPanel.SetDock(IdentifierTextBox, Dock.Left);
-                var toolBarTray = new ToolBarTray { Margin = new Thickness(0), Background = zz97z.zza3z };
+                var toolBarTray = new ToolBarTray { Margin = new Thickness(0), Background = InlineWatchAdornment._desatNewValueBrush };
                 var toolBar = new ToolBar
                 {
                     Padding = new Thickness(0),
                     BorderThickness = new Thickness(0),
                     Margin = new Thickness(),
-                    Background = zz97z.zza3z
+                    Background = InlineWatchAdornment._desatNewValueBrush
                 };
                 toolBar.Loaded += toolBar_Loaded;
 
@@ -611,13 +610,13 @@ namespace IxreLix
                 DockPanel.SetDock(toolBar, Dock.Right);
                 toolBarTray.ToolBars.Add(toolBar);
 
-                EditButton = new Button() { Content = new TextBlock() { Text = "✏\uFE0F", Foreground = foreground, Background = zz97z.zza3z, Padding = new Thickness(2, 0, 2, 0), FontFamily = new FontFamily(zzd1z.zz1af4zz("P FplYlt rYg..")), FontSize = 14 }, Background = zz97z.zza3z, BorderThickness = new Thickness(0), Focusable = false };
+                EditButton = new Button() { Content = new TextBlock() { Text = "✏\uFE0F", Foreground = foreground, Background = InlineWatchAdornment._desatNewValueBrush, Padding = new Thickness(2, 0, 2, 0), FontFamily = new FontFamily(Licensing.zz1af4zz("P FplYlt rYg..")), FontSize = 14 }, Background = InlineWatchAdornment._desatNewValueBrush, BorderThickness = new Thickness(0), Focusable = false };
                 EditButton.Click += EditButton_Click;
                 toolBar.Items.Add(EditButton);
-                PinButton = new Button() { Content = new TextBlock() { Text = "📌", Foreground = foreground, Background = zz97z.zza3z, Padding = new Thickness(2, 0, 2, 0), FontFamily = new FontFamily(zzd1z.zz1af4zz("PFplYltrY g..")), FontSize = 14 }, Background = zz97z.zza3z, BorderThickness = new Thickness(0), Focusable = false };
+                PinButton = new Button() { Content = new TextBlock() { Text = "📌", Foreground = foreground, Background = InlineWatchAdornment._desatNewValueBrush, Padding = new Thickness(2, 0, 2, 0), FontFamily = new FontFamily(Licensing.zz1af4zz("PFplYltrY g..")), FontSize = 14 }, Background = InlineWatchAdornment._desatNewValueBrush, BorderThickness = new Thickness(0), Focusable = false };
                 PinButton.Click += PinButton_Click;
                 toolBar.Items.Add(PinButton);
-                var closeButton = new Button { Content = new TextBlock { Text = zzd1z.zz1af4zz("U Q.."), Foreground = foreground, Background = zz97z.zza3z, Padding = new Thickness(4, 0, 4, 0), FontFamily = new FontFamily(zzd1z.zz1af4zz("PFplY l trYg..")), FontWeight = FontWeights.Bold, FontSize = 14 }, Background = zz97z.zza3z, BorderThickness = new Thickness(0), Focusable = false };
+                var closeButton = new Button { Content = new TextBlock { Text = Licensing.zz1af4zz("U Q.."), Foreground = foreground, Background = InlineWatchAdornment._desatNewValueBrush, Padding = new Thickness(4, 0, 4, 0), FontFamily = new FontFamily(Licensing.zz1af4zz("PFplY l trYg..")), FontWeight = FontWeights.Bold, FontSize = 14 }, Background = InlineWatchAdornment._desatNewValueBrush, BorderThickness = new Thickness(0), Focusable = false };
                 closeButton.Click += CloseButton_Click;
                 toolBar.Items.Add(closeButton);
 
@@ -629,15 +628,15 @@ namespace IxreLix
                     IsEnabled = true,
                     TextWrapping = TextWrapping.Wrap,
                     Padding = new Thickness(5, 3, 5, 3),
-                    FontFamily = new FontFamily(zzd1z.zz1af4zz("PF plYl t rYg..")),
+                    FontFamily = new FontFamily(Licensing.zz1af4zz("PF plYl t rYg..")),
                     FontSize = 14,
-                    Foreground = zz97z.zz9bz,
-                    Background = zz97z.zza2z.Clone(),
+                    Foreground = InlineWatchAdornment._textBrush,
+                    Background = InlineWatchAdornment._desatBackgroundBrush.Clone(),
                     BorderThickness = new Thickness(0),
                     VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                     MaxHeight = (SystemParameters.VirtualScreenHeight * 8) / 10,
                 };
-                var wrap = new DockPanel() { Background = zz97z.zza3z };
+                var wrap = new DockPanel() { Background = InlineWatchAdornment._desatNewValueBrush };
                 var outerWrap = new DockPanel { };
                 DockPanel.SetDock(wrap, Dock.Top);
                 DockPanel.SetDock(ValueTextBox, Dock.Bottom);
@@ -651,7 +650,7 @@ namespace IxreLix
 
             void Popup_PreviewKeyDown(object sender, KeyEventArgs e)
             {
-                if (zz51z.zz54z) return;
+                if (CrashDialog.emergencyStop) return;
 
                 try
                 {
@@ -660,28 +659,28 @@ namespace IxreLix
                 }
                 catch (Exception ex)
                 {
-                    zz51z.zz67z(ex);
+                    CrashDialog.ShowCrashDialog_NonFatal(ex);
                 }
             }
 
             void toolBar_Loaded(object sender, RoutedEventArgs e)
             {
-                if (zz51z.zz54z) return;
+                if (CrashDialog.emergencyStop) return;
                 try
                 {
                     var toolBar = sender as ToolBar;
                     // Template parts are looked up by name and hidden or zeroed when present. A
                     // template without them is left as is.
-                    var mainPanelBorder = toolBar.Template.FindName(zzd1z.zz1af4zz("SG9ea19l aHBAa2Jd"), toolBar) as FrameworkElement;
+                    var mainPanelBorder = toolBar.Template.FindName(Licensing.zz1af4zz("SG9ea19l aHBAa2Jd"), toolBar) as FrameworkElement;
                     if (mainPanelBorder != null)
                         mainPanelBorder.Visibility = Visibility.Collapsed;
-                    var toolBarPanel = toolBar.Template.FindName(zzd1z.zz1af4zz("Rl piZ 0laZ15lO2 hrXV5r"), toolBar) as FrameworkElement;
+                    var toolBarPanel = toolBar.Template.FindName(Licensing.zz1af4zz("Rl piZ 0laZ15lO2 hrXV5r"), toolBar) as FrameworkElement;
                     if (toolBarPanel != null)
                         toolBarPanel.Margin = new Thickness();
                 }
                 catch (Exception ex)
                 {
-                    zz51z.zz67z(ex);
+                    CrashDialog.ShowCrashDialog_NonFatal(ex);
                 }
             }
 
@@ -690,15 +689,15 @@ namespace IxreLix
                 // Brushes are swapped only when the stale state actually changes.
                 if (isStale != _stale)
                 {
-                    ValueTextBox.Background = isStale ? zz97z.zza0z : zz97z.zza2z;
-                    ValueTextBox.Foreground = isStale ? zz97z.zz9fz : zz97z.zz9bz;
+                    ValueTextBox.Background = isStale ? InlineWatchAdornment._staleBackgroundBrush : InlineWatchAdornment._desatBackgroundBrush;
+                    ValueTextBox.Foreground = isStale ? InlineWatchAdornment._staleTextBrush : InlineWatchAdornment._textBrush;
                     _stale = isStale;
                 }
             }
 
             void IdentifierTextBox_MouseDown(object sender, MouseButtonEventArgs e)
             {
-                if (zz51z.zz54z) return;
+                if (CrashDialog.emergencyStop) return;
 
                 try
                 {
@@ -724,13 +723,13 @@ namespace IxreLix
                 }
                 catch (Exception ex)
                 {
-                    zz51z.zz67z(ex);
+                    CrashDialog.ShowCrashDialog_NonFatal(ex);
                 }
             }
 
             void IdentifierTextBox_PreviewKeyDown(object sender, KeyEventArgs e)
             {
-                if (zz51z.zz54z) return;
+                if (CrashDialog.emergencyStop) return;
 
                 try
                 {
@@ -748,7 +747,7 @@ namespace IxreLix
                 }
                 catch (Exception ex)
                 {
-                    zz51z.zz67z(ex);
+                    CrashDialog.ShowCrashDialog_NonFatal(ex);
                 }
             }
 
@@ -771,33 +770,33 @@ namespace IxreLix
 
             void ChangeIdentifier(string newIdentifier)
             {
-                zz158z.zz18fz();
+                Settings.Load();
                 Dictionary<string, PinnedPopup> popupSettings;
-                zz1a1z status;
+                ValueAndType status;
                 PinnedPopup pinnedPopup;
                 // When a stored pin exists, it is moved to the new key. The old key is removed
                 // before the new one is set, so renaming to the same text keeps a single entry.
-                if (zz158z.zz16bz.TryGetValue(DebuggerIntellisenseBubbles.Instance.GetScope(), out popupSettings) && popupSettings.TryGetValue(Identifier, out pinnedPopup))
+                if (Settings.pinnedPopups.TryGetValue(DebuggerIntellisenseBubbles.Instance.GetScope(), out popupSettings) && popupSettings.TryGetValue(Identifier, out pinnedPopup))
                 {
                     pinnedPopup.identifier = newIdentifier;
                     pinnedPopup.isUserEntered = true;
                     popupSettings.Remove(Identifier);
                     popupSettings[newIdentifier] = pinnedPopup;
-                    zz158z.zz18ez();
+                    Settings.Save();
                 }
                 Identifier = newIdentifier;
                 // A renamed popup counts as user-entered, so it survives updates that have no
                 // value for it.
                 IsUserEntered = true;
-                ValueTextBox.Text = zzd1z.zz1af4zz("IW5nWm9aYmVa W2Ve Ig..");
+                ValueTextBox.Text = Licensing.zz1af4zz("IW5nWm9aYmVa W2Ve Ig..");
                 // A cached value is shown at once. Otherwise the placeholder stays until
-                // zz70z.zz7cz brings new values.
+                // FireFakeStatementChangedEvent brings new values.
                 if (DebuggerIntellisenseBubbles.Instance.WatchableExpressionValues.TryGetValue(newIdentifier, out status))
                 {
                     DebuggerIntellisenseBubbles.Instance.SetPopupValue(this, status, PopupDPI.AlreadyDPIAdjusted);
                     return;
                 }
-                IxreLixPackage.zz70z.zz7cz();
+                PackageImpl.Instance.FireFakeStatementChangedEvent();
             }
 
             void ReturnFocusToEditor()
@@ -808,8 +807,8 @@ namespace IxreLix
                 {
                     try
                     {
-                        zz1ecz.zz20cz().Focus();
-                        zz1ecz.zz1fcz().ExecuteCommand(zzd1z.zz1af4zz("UGJ nXWhwJzpcbWJvWm1ePWhcbmZeZ2 1QYmddaHA."), "");
+                        Utils.GetWpfMainWindow().Focus();
+                        Utils.GetDTE().ExecuteCommand(Licensing.zz1af4zz("UGJ nXWhwJzpcbWJvWm1ePWhcbmZeZ2 1QYmddaHA."), "");
                     }
                     catch (System.Runtime.InteropServices.COMException)
                     { }
@@ -827,7 +826,7 @@ namespace IxreLix
 
             private void CloseButton_Click(object sender, RoutedEventArgs e)
             {
-                if (zz51z.zz54z) return;
+                if (CrashDialog.emergencyStop) return;
 
                 try
                 {
@@ -837,13 +836,13 @@ namespace IxreLix
                 }
                 catch (Exception ex)
                 {
-                    zz51z.zz67z(ex);
+                    CrashDialog.ShowCrashDialog_NonFatal(ex);
                 }
             }
 
             private void PinButton_Click(object sender, RoutedEventArgs e)
             {
-                if (zz51z.zz54z) return;
+                if (CrashDialog.emergencyStop) return;
 
                 try
                 {
@@ -852,13 +851,13 @@ namespace IxreLix
                 }
                 catch (Exception ex)
                 {
-                    zz51z.zz67z(ex);
+                    CrashDialog.ShowCrashDialog_NonFatal(ex);
                 }
             }
 
             void EditButton_Click(object sender, RoutedEventArgs e)
             {
-                if (zz51z.zz54z) return;
+                if (CrashDialog.emergencyStop) return;
 
                 try
                 {
@@ -874,7 +873,7 @@ namespace IxreLix
                 }
                 catch (Exception ex)
                 {
-                    zz51z.zz67z(ex);
+                    CrashDialog.ShowCrashDialog_NonFatal(ex);
                 }
             }
         }

@@ -27,7 +27,7 @@ namespace IxreLix
 
 			this.package = package;
 
-			if (zz51z.zz54z)
+			if (CrashDialog.emergencyStop)
 				return;
 
 			try
@@ -36,33 +36,33 @@ namespace IxreLix
 				var commandService = this.ServiceProvider.GetService(typeof(IMenuCommandService)) as OleMenuCommandService;
 				if (commandService != null)
 				{
-					zze7z.zzebz("Storing commmand for display toggle");
+					Logger.Log("Storing commmand for display toggle");
 					var menuCommandID = new CommandID(CommandSet, InlineWatchCommands.IxreLixToggleDisplay);
 					var menuItem = new OleMenuCommand(this.OnToggleDisplay, menuCommandID);
 					commandService.AddCommand(menuItem);
 					// The check mark is refreshed every time the menu is shown, so it follows
-					// zz158z.zz15cz even when that value is changed elsewhere.
+					// Settings.isEnabled even when that value is changed elsewhere.
 					menuItem.BeforeQueryStatus += (sender, evt) => {
-						if (zz51z.zz54z)
+						if (CrashDialog.emergencyStop)
 							return;
 						
 						try {
 							var cast = (OleMenuCommand)sender;
-							cast.Checked = zz158z.zz15cz;
+							cast.Checked = Settings.isEnabled;
 						} catch (Exception ex) {
-							zz51z.zz67z(ex);
+							CrashDialog.ShowCrashDialog_NonFatal(ex);
 						}
 					};
 					menuCommandID = new CommandID(CommandSet, InlineWatchCommands.IxreLixConfigure);
 					menuItem = new OleMenuCommand(this.OnConfigure, menuCommandID);
 					commandService.AddCommand( menuItem );
-					zze7z.zzebz("Stored command for display toggle");
+					Logger.Log("Stored command for display toggle");
 				}
-				else zze7z.zzebz("Discarded command for display toggle");
+				else Logger.Log("Discarded command for display toggle");
 			}
 			catch (Exception ex)
 			{
-				zz51z.zz67z(ex);
+				CrashDialog.ShowCrashDialog_NonFatal(ex);
 			}
 		}
 
@@ -85,20 +85,20 @@ namespace IxreLix
 		}
 
 		private void OnConfigure(object sender, EventArgs e) {
-			zze7z.zzebz("Configure IxreLix clicked");
-			zzfz.zz41z();
-			zze7z.zzebz("Configure IxreLix clicked");
+			Logger.Log("Configure IxreLix clicked");
+			ConfigForm.ShowConfigForm();
+			Logger.Log("Configure IxreLix clicked");
 		}
 		private void OnToggleDisplay(object sender, EventArgs e) {
-			zze7z.zzebz("Toggle IxreLix clicked");
-			// The display is toggled only when zz51z.zz65z() returns false. zz18fz and zz18ez are
+			Logger.Log("Toggle IxreLix clicked");
+			// The display is toggled only when CrashDialog.emergencyStopWithWarning() returns false. Load and Save are
 			// called around the flip.
-			if (!zz51z.zz65z()) {
-				zz158z.zz18fz();
-				zz158z.zz191z(!zz158z.zz15cz);
-				zz158z.zz18ez();
+			if (!CrashDialog.emergencyStopWithWarning()) {
+				Settings.Load();
+				Settings.SetEnabled(!Settings.isEnabled);
+				Settings.Save();
 			}
-			zze7z.zzebz("Toggle IxreLix clicked");
+			Logger.Log("Toggle IxreLix clicked");
 		}
 	}
 }

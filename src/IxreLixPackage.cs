@@ -27,6 +27,24 @@ namespace IxreLix
         public uint position;
     }
 
+    /// <summary>
+    /// The class Visual Studio loads: it registers the menu commands and offers the service that
+    /// gets it loaded.
+    /// </summary>
+    [PackageRegistration(UseManagedResourcesOnly = true)]
+    [Guid(IxreLixPackageGuids.PackageGuidString)]
+    [ProvideMenuResource("Menus.ctmenu", 1)]
+    [ProvideService(typeof(SID_InlineWatchEnsurePackageService))]
+    public sealed class IxreLixPackage : Package
+    {
+        protected override void Initialize()
+        {
+            base.Initialize();
+            Command.Initialize(this);
+            ((IServiceContainer)this).AddService(typeof(SID_InlineWatchEnsurePackageService), new EnsurePackageService(), true);
+        }
+    }
+
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.StyleCop.CSharp.MaintainabilityRules", "SA1649:FileHeaderFileNameDocumentationMustMatchTypeName", Justification = "Putting GUIDs here for convenience.")]
     internal static class IxreLixPackageGuids
     {

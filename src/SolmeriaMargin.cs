@@ -29,7 +29,7 @@ namespace IxreLix
 
         readonly IAdornmentLayer _layer;
         readonly IWpfTextView _view;
-        ValueSettings _settings;
+        ValueTagger _settings;
 
 
         public static SolidColorBrush TextBrush;
@@ -60,7 +60,7 @@ namespace IxreLix
             // the events object referenced for all later views.
             if (_commandEvents == null)
             {
-                _commandEvents = VsUtil.GetDte().Events.CommandEvents["B16CEE79-4621-48B6-8F31-AA1CCF468C52", 0x108];
+                _commandEvents = Utils.GetDTE().Events.CommandEvents["B16CEE79-4621-48B6-8F31-AA1CCF468C52", 0x108];
 
                 _commandEvents.AfterExecute += OnCommandAfterExecute;
             }
@@ -69,7 +69,7 @@ namespace IxreLix
 
         void OnCommandAfterExecute(string Guid, int ID, object CustomIn, object CustomOut)
         {
-            if (Settings.IsDisabled)
+            if (CrashDialog.emergencyStop)
                 return;
 
             try
@@ -78,16 +78,16 @@ namespace IxreLix
                 // pick up the new colours. Boxes already on screen keep the brushes they were
                 // given.
                 SetColorsFromVsTheme();
-                ValueManager.Instance.UpdateAllValuesView();
-                IxreLixPackage.Instance.RefreshThemeColors();
-                IxreLixPackage.Instance.RefreshToolWindows();
+                PopupManager.Instance.OnOptionsUpdate();
+                PackageImpl.Instance.HardReset();
+                PackageImpl.Instance.FireFakeStatementChangedEvent();
 
             }
             catch(Exception x)
             {
                 // Failures are reported rather than thrown, so an error here never reaches the IDE
                 // command handler.
-                Settings.ReportProblem(x);
+                CrashDialog.ShowCrashDialog_NonFatal(x);
             }
         }
 
@@ -95,7 +95,7 @@ namespace IxreLix
         {
             // High contrast changes only the dark background and the light text. The other colours
             // depend solely on the theme.
-            if (IxreLixPackage.Instance.ShowDarkTheme())
+            if (PackageImpl.Instance.deriveIsDarkEditor())
             {
                 TextBrush = new SolidColorBrush(Color.FromRgb(255, 255, 255));
                 BackgroundBrush = SystemParameters.HighContrast ? new SolidColorBrush(Color.FromRgb(32, 21, 00)) : new SolidColorBrush(Color.FromRgb(112, 80, 0));
@@ -117,8 +117,8 @@ namespace IxreLix
             }
             // Both watch brushes are derived from the brushes just chosen, so they must be
             // computed after them.
-            WatchLocalBrush = new SolidColorBrush(BackgroundBrush.Color.MakeMuchPaler());
-            WatchCallBrush = new SolidColorBrush(BundleBackgroundBrush.Color.MakeMuchPaler());
+            WatchLocalBrush = new SolidColorBrush(Utils.desaturate(BackgroundBrush.Color));
+            WatchCallBrush = new SolidColorBrush(Utils.desaturate(BundleBackgroundBrush.Color));
 
             // Frozen brushes can be shared by every view and cannot be changed through the
             // statics.
@@ -134,14 +134,14 @@ namespace IxreLix
 
         internal void OnLayoutChanged(object sender, TextViewLayoutChangedEventArgs e)
         {
-            if (Settings.IsDisabled)
+            if (CrashDialog.emergencyStop)
                 return;
 
             // Layout errors are reported instead of propagating into the editor's layout pass.
             try
             {
 
-                Logger.Write("OnLayout Solmeria");
+                Logger.Log("OnLayout Solmeria");
 
                 // Only new or reformatted lines get boxes. Unchanged lines keep the adornments
                 // they already have.
@@ -149,14 +149,14 @@ namespace IxreLix
                 {
                     AddValueViewsFor(line);
                 }
-                Logger.Write("onlayoutSolmeria!!");
+                Logger.Log("onlayoutSolmeria!!");
             }
-            catch (Exception x) { Settings.ReportProblem(x); }
+            catch (Exception x) { CrashDialog.ShowCrashDialog_NonFatal(x); }
         }
 
         void AddValueViewsFor(ITextViewLine line)
         {
-            var tags = line.GetAdornmentTags((object)ValueSettings.tagKey);
+            var tags = line.GetAdornmentTags((object)ValueTagger.tagIdentity);
             // Lines without value tags return before the settings lookup, so buffers with no
             // values never touch the property.
             if (tags.Count == 0)
@@ -165,7 +165,7 @@ namespace IxreLix
             // Settings are fetched lazily from the buffer properties. GetProperty throws if the
             // key was never set.
             if (_settings == null)
-                _settings = _view.TextBuffer.Properties.GetProperty<ValueSettings>("SolmeriaValueSettings");
+                _settings = _view.TextBuffer.Properties.GetProperty<ValueTagger>("SolmeriaValueSettings");
 
             IWpfTextViewLineCollection textViewLines = _view.TextViewLines;
 
@@ -178,16 +178,16 @@ namespace IxreLix
                 // A null geometry means the span is not on a visible line, so no box is added.
                 if (geometry != null)
                 {
-                    ValueTagger.ValuesShown = true;
+                    Settings.valueShown = true;
 
 
                     string curValue = tag._value;
 
                     // Background is a clone because the static brush is frozen and cannot be
                     // animated, while the clone can.
-                    ValueTextBlock valueTextView = new ValueTextBlock()
+                    Bubble valueTextView = new Bubble()
                     {
-                        AttachedTag = tag,
+                        _payload = tag,
                         BorderThickness = new System.Windows.Thickness(1),
                         Background = (SolidColorBrush)BackgroundBrush.Clone(),
                         BorderBrush = (SolidColorBrush)BundleTextBrush,
@@ -206,10 +206,10 @@ namespace IxreLix
                     };
 
 
-                    if (_settings.ShowFreshValues())
-                        valueTextView.SetIsFresh(true);
+                    if (_settings.IsStale())
+                        valueTextView.MarkStale(true);
 
-                    TimeSpan? startTime = _settings.GetRecentCallAge(tag._identifier);
+                    TimeSpan? startTime = _settings.remainingAnimationTime(tag._identifier);
                     if (startTime != null)
                     {
                         var colorAnimation = new ColorAnimation
@@ -217,8 +217,8 @@ namespace IxreLix
                             EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut },
                             From = BundleBackgroundBrush.Color,
                             To = BackgroundBrush.Color,
-                            Duration = new Duration(_settings.RecentTransitionTime),
-                            BeginTime = -(_settings.RecentTransitionTime - startTime)
+                            Duration = new Duration(_settings._animationSpan),
+                            BeginTime = -(_settings._animationSpan - startTime)
                         };
 
                         valueTextView.Background.BeginAnimation(SolidColorBrush.ColorProperty, colorAnimation);
@@ -230,7 +230,7 @@ namespace IxreLix
                     double top = markerBounds.Top - 1;
                     Canvas.SetLeft(valueTextView, left);
                     Canvas.SetTop(valueTextView, top);
-                    Logger.Write(string.Format("Add {0} to {1} {2}", curValue, left, top));
+                    Logger.Log(string.Format("Add {0} to {1} {2}", curValue, left, top));
                     // The adornment is tied to the span, so the editor removes it when that text
                     // changes or leaves the view.
                     _layer.AddAdornment(span, null, valueTextView);

@@ -325,7 +325,7 @@ namespace IxreLix
         {
             // Only properties marked as raw strings that also implement IDebugProperty3 are read.
             // In every other case the result is false and the refs are left unchanged.
-            if ((info[0].dwAttrib & enum_DBGPROP_ATTRIB_FLAGS.DBGPROP_ATTRIB_VALUE_RAW_STRING) != 0)
+            if ((info[0].dwAttrib & enum_DBG_ATTRIB_FLAGS.DBG_ATTRIB_VALUE_RAW_STRING) != 0)
             {
                 var prop3 = debugProperty as IDebugProperty3;
                 if (prop3 != null)
@@ -395,6 +395,11 @@ namespace IxreLix
             }
 
             return _dte;
+        }
+
+        internal static void SetDTE(DTE2 dte)
+        {
+            _dte = dte;
         }
 
         internal static void PaintDialogBackground(object sender, PaintEventArgs e)

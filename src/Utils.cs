@@ -193,7 +193,7 @@ namespace IxreLix
                     {
                         result = "";
                     }
-                    else if (ruleResult == Utils.RuleResult.RuleFoundSoShowSubExpressions)
+                    else if (ruleResult == Utils.RuleResult.RuleFound)
                     {
                         // show as-is
                     }
@@ -363,7 +363,7 @@ namespace IxreLix
                     _dteEvents = _dte.Events.DTEEvents;
                     _dteEvents.OnBeginShutdown += new _dispDTEEvents_OnBeginShutdownEventHandler(_dteEvents_OnBeginShutdown);
 
-                    Settings.ensureSettings(checkExpiry: false, checkAdmin: true);
+                    Settings.ensureSettings(update: false, message: true);
                 }
 
                 Logger.Log("LateInit inner finished.");
@@ -535,7 +535,7 @@ namespace IxreLix
             // flag is then cleared.
             if (Settings.valueShown)
             {
-                Settings.ensureSettings(checkExpiry: true, checkAdmin: false);
+                Settings.ensureSettings(update: true, message: false);
                 Settings.valueShown = false;
             }
         }

@@ -28,24 +28,24 @@ namespace IxreLix
 		}
 
 		private void HandleMouseUp(object sender, MouseButtonEventArgs e) {
-			if (zz51z.zz54z)
+			if (CrashDialog.emergencyStop)
 				return;
 			
 			try {
 				// Fires only when the press started on this tag and the pointer has not left it
 				// since; leaving clears mouseEnterPosition.
 				if (this.mouseDown && this.mouseEnterPosition.HasValue) {
-					zz120z.Instance.zz146z(this, true);
+					DebuggerIntellisenseBubbles.Instance.ShowPopupForBubble(this, true);
 				}
 
 				this.mouseDown = false;
 			} catch (Exception er) {
-				zz51z.zz67z(er);
+				CrashDialog.ShowCrashDialog_NonFatal(er);
 			}
 		}
 
 		private void HandleMouseDown(object sender, MouseButtonEventArgs e) {
-			if (zz51z.zz54z)
+			if (CrashDialog.emergencyStop)
 				return;
 
 			try { 
@@ -54,54 +54,54 @@ namespace IxreLix
 				// The second press of a double click runs the debugger's in-place expand on the
 				// tag's identifier, in addition to setting mouseDown.
 				if (e.ClickCount == 2) {
-					zz1ecz.zz1fcz().ExecuteCommand("Edit.ExpandInplace", this.payload._identifier);
+					Utils.GetDTE().ExecuteCommand("Edit.ExpandInplace", this.payload._identifier);
 				}
 			} catch (Exception er) {
-				zz51z.zz67z(er);
+				CrashDialog.ShowCrashDialog_NonFatal(er);
 			}
 		}
 
 		private void HandleMouseEnter(object sender, MouseEventArgs e) {
-			if (zz51z.zz54z)
+			if (CrashDialog.emergencyStop)
 				return;
 			
 			try {
 				this.mouseEnterPosition = e.GetPosition(this);
 			}
 			catch (Exception er) {
-				zz51z.zz67z(er);
+				CrashDialog.ShowCrashDialog_NonFatal(er);
 			}
 		}
 
 		private void HandleMouseMove(object sender, MouseEventArgs e) {
-			if (zz51z.zz54z)
+			if (CrashDialog.emergencyStop)
 				return;
 
 			try {
-				if (zz158z.zz163z && this.mouseEnterPosition.HasValue) {
+				if (Settings.hoverPopups && this.mouseEnterPosition.HasValue) {
 					var pt = e.GetPosition(this);
 
-					// Any movement away from the entry point sends the tag to zz146z with false. A
+					// Any movement away from the entry point sends the tag to ShowPopupForBubble with false. A
 					// pointer that enters and does not move sends nothing.
 					if (pt != this.mouseEnterPosition.GetValueOrDefault()) {
-						zz120z.Instance.zz146z(this, false);
+						DebuggerIntellisenseBubbles.Instance.ShowPopupForBubble(this, false);
 					}
 				}
 			} catch (Exception er) {
-				zz51z.zz67z(er);
+				CrashDialog.ShowCrashDialog_NonFatal(er);
 			}
 		}
 
 		private void HandleMouseLeave(object sender, MouseEventArgs e) {
-			if (zz51z.zz54z)
+			if (CrashDialog.emergencyStop)
 				return;
 			
 			try { 
 				this.mouseEnterPosition = default(Point?);
-				zz120z.Instance.zz147z(this);
+				DebuggerIntellisenseBubbles.Instance.CancelPopupForBubble(this);
 			}
 			catch (Exception er) {
-				zz51z.zz67z(er);
+				CrashDialog.ShowCrashDialog_NonFatal(er);
 			}
 		}
 
@@ -109,9 +109,9 @@ namespace IxreLix
 			// Brushes are reassigned only when the state changes. The cast assumes the child is a
 			// TextBlock.
 			if(isStale != this.drawnStale) {
-				this.Background = isStale ? zz97z.zza0z : zz97z.zz9cz;
-				this.BorderBrush = isStale ? zz97z.zza1z : zz97z.zz9ez;
-				(this.Child as TextBlock).Foreground = isStale ? zz97z.zz9fz : zz97z.zz9bz;
+				this.Background = isStale ? InlineWatchAdornment._staleBackgroundBrush : InlineWatchAdornment._backgroundBrush;
+				this.BorderBrush = isStale ? InlineWatchAdornment._staleBorderBrush : InlineWatchAdornment._borderBrush;
+				(this.Child as TextBlock).Foreground = isStale ? InlineWatchAdornment._staleTextBrush : InlineWatchAdornment._textBrush;
 				this.drawnStale = isStale;
 			}
 		}

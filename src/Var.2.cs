@@ -127,7 +127,7 @@ namespace IxreLix
 			int shownDays = Math.Max(0, daysLeft - 1);
 			
 			if (message && (shownDays == 10 || shownDays == 5 || shownDays <= 2))
-				INTER_Windows.create(new TrialReminder(daysLeft));
+				Utils.ShowModalDialog(new TrialReminder(daysLeft));
 			
 			// without a license the extension stops once no days are left
 			licenseInvalid = (daysLeft == 0);

@@ -130,9 +130,9 @@ namespace IxreLix
 			
 			// only listen to debugger events while enabled and the license is not invalid
 			if (isEnabled && !licenseInvalid)
-				IxreLixPackage.Instance.connectToDebugEvents();
+				PackageImpl.Instance.FireFakeStatementChangedEvent();
 			else
-				IxreLixPackage.Instance.disconnectFromDebugEvents();
+				PackageImpl.Instance.HardReset();
 		}
 		
 		
@@ -243,7 +243,7 @@ namespace IxreLix
 				Var.isEnabled = isEnabled;
 				
 				if (licenseInvalid)
-					IxreLixPackage.Instance.disconnectFromDebugEvents();
+					PackageImpl.Instance.HardReset();
 			}
 		}
 		
@@ -264,14 +264,14 @@ namespace IxreLix
 		public static void setSubstitutionList(List<List<string>> newSubstitutions)
 		{
 			substitutions = newSubstitutions;
-			IxreLixPackage.Instance.forceTextMarginRefresh();
+			PackageImpl.Instance.RefreshLineRanges();
 		}
 
 		public static void setAccessorList(List<List<string>> newAccessors)
 		{
 			accessors = newAccessors;
 			loadAccessorMap();
-			IxreLixPackage.Instance.forceTextMarginRefresh();
+			PackageImpl.Instance.RefreshLineRanges();
 		}
 		
 		
@@ -335,7 +335,7 @@ namespace IxreLix
 		{
 			formats = newFormats;
 			loadFormatMap();
-			IxreLixPackage.Instance.forceTextMarginRefresh();
+			PackageImpl.Instance.RefreshLineRanges();
 		}
 		
 		
