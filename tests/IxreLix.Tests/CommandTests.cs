@@ -11,7 +11,7 @@ namespace IxreLix.Tests
 {
     public class CommandTests
     {
-        private static readonly string settingsFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IxreLix", "IxreLixSettings.xml");
+        internal static readonly string settingsFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IxreLix", "IxreLixSettings.xml");
 
         /// <summary>
         /// Creates the package and runs its Initialize as Visual Studio does once it has sited it.

@@ -9,7 +9,7 @@ namespace IxreLix.Tests
     /// </summary>
     static class Dialogs
     {
-        public static void Answer<T>(Action<T> answer) where T : Form
+        public static IDisposable Answer<T>(Action<T> answer) where T : Form
         {
             var timer = new Timer { Interval = 50 };
             timer.Tick += (sender, e) =>
@@ -21,6 +21,7 @@ namespace IxreLix.Tests
                 answer(form);
             };
             timer.Start();
+            return timer;
         }
 
         public static T Control<T>(Form form, string name) where T : Control
