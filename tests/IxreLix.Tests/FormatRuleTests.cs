@@ -9,6 +9,7 @@ namespace IxreLix.Tests
 
         public FormatRuleTests()
         {
+            Settings.limitDecimals = false;
             Settings.SetFormats(new List<List<string>> {
                 new List<string> { "Point", "P" },
                 new List<string> { "Vec", "({x}, {y})" },
