@@ -127,7 +127,7 @@ namespace IxreLix.Tests
 
             Assert.Equal("License signature validation failed.", shown);
             Assert.Equal("Trial license (click to enter license key)", Settings.license_label);
-            Assert.DoesNotContain("License Block", SettingsText());
+            Assert.DoesNotContain("License Block", Settings.key);
         }
     }
 }
