@@ -12,7 +12,7 @@ namespace IxreLix
 
     /// <summary>
     /// Visual Studio 2010's internal debugger interface, declared with only the member this package
-    /// calls.
+    /// calls. No package serves it, so its IID here is a placeholder for Visual Studio's own.
     /// </summary>
     [System.Runtime.InteropServices.ComImport]
     [System.Runtime.InteropServices.Guid("9F49BC16-6E1F-44FA-956E-FEC63AE8EA47")]
@@ -28,7 +28,8 @@ namespace IxreLix
 
     /// <summary>
     /// The internal debugger interface of Visual Studio 2012 and later, declared with only the
-    /// member this package calls.
+    /// member this package calls. No package serves it, so its IID here is a placeholder for Visual
+    /// Studio's own.
     /// </summary>
     [System.Runtime.InteropServices.ComImport]
     [System.Runtime.InteropServices.Guid("515BF35D-E3C2-411C-AD33-C9900AF2F457")]
