@@ -237,7 +237,7 @@ namespace IxreLix
 			{
 				if (isStale != _isStale)
 				{
-					_popupValueTextBox.Background = isStale ? InlineWatchAdornment._staleBackgroundBrush : InlineWatchAdornment._desatBackgroundBrush;
+					_popupValueTextBox.Background = isStale ? InlineWatchAdornment._staleBackgroundBrush : InlineWatchAdornment._desatBackgroundBrush.Clone();
 					_popupValueTextBox.Foreground = isStale ? InlineWatchAdornment._staleTextBrush : InlineWatchAdornment._textBrush;
 					_isStale = isStale;
 				}
