@@ -34,7 +34,7 @@ namespace IxreLix {
 		/// </summary>
 		private static readonly Guid ThreadDestroyEventGuid = new Guid("{c7405d1d-5cfd-47e8-accd-cec6eb43d7aa}");
 
-		private static readonly Guid LocalsFilterGuid = new Guid("{00000000-0000-0000-C000-000000000046}");
+		private static readonly Guid LocalsFilterGuid = new Guid("{b200f725-e725-4c53-b36a-1ec27aef12ef}");
 
 		private IxreLixPackage owner;
 		// The interval between when we stop in break mode and when we start updating the watches.  Without
@@ -381,9 +381,9 @@ namespace IxreLix {
 				if (!this.taggers.TryGetValue(lower, out tagger) && this.dte.ActiveDocument != null && !String.IsNullOrEmpty(this.dte.ActiveDocument.FullName) && Path.GetFileName(this.dte.ActiveDocument.FullName).ToLower() == Path.GetFileName(lower))
 					this.taggers.TryGetValue(this.dte.ActiveDocument.FullName.ToLower(), out tagger);
 				if (tagger != null) {
-					// A break-mode enter or exit event is passed to the tagger as an exit. Only a
-					// breakpoint event supplies fresh expressions and locals.
-					if (this.lastEventGuid == BreakModeEnterEventGuid || this.lastEventGuid == BreakModeExitEventGuid) {
+					// A break-mode exit event is passed to the tagger as an exit. A breakpoint or
+					// break-mode enter event supplies fresh expressions and locals.
+					if (this.lastEventGuid == BreakModeExitEventGuid) {
 						tagger.OnExitBreakMode();
 					} else {
 						LocalVariable[] arguments = tagger.WantsLocals() ? this.GetLocals(stackFrame) : new LocalVariable[0];
@@ -443,8 +443,9 @@ namespace IxreLix {
 				var property = properties[i];
 				arguments[i] = new LocalVariable();
 				arguments[i].name = property.bstrName;
-				// Only the type name's suffix is checked. A null type name gives false.
-				arguments[i].isArray = property.bstrType != null && property.bstrType.EndsWith("Func");
+				// Only the type name's suffix is checked: a type ending in "]" is an array. A null
+				// type name gives false.
+				arguments[i].isArray = property.bstrType != null && property.bstrType.EndsWith("]");
 			}
 
 			return arguments;

@@ -520,7 +520,7 @@ namespace IxreLix
                     if (PresentationSource.FromVisual(popup) == null)
                         continue;
                     System.Windows.Point topLeft = popup.PointToScreen(new System.Windows.Point(0, 0));
-                    System.Windows.Point bottomRight = popup.PointToScreen(new System.Windows.Point(popup.Width, popup.Height));
+                    System.Windows.Point bottomRight = popup.PointToScreen(new System.Windows.Point(popup.Width, popup.ActualHeight));
                     var winBounds = new System.Windows.Rect(topLeft, bottomRight);
                     var p = System.Windows.Forms.Cursor.Position;
                     // The popup closes only when the cursor is more than 50 from the popup and
@@ -689,7 +689,7 @@ namespace IxreLix
                 // Brushes are swapped only when the stale state actually changes.
                 if (isStale != _stale)
                 {
-                    ValueTextBox.Background = isStale ? InlineWatchAdornment._staleBackgroundBrush : InlineWatchAdornment._desatBackgroundBrush;
+                    ValueTextBox.Background = isStale ? InlineWatchAdornment._staleBackgroundBrush : InlineWatchAdornment._desatBackgroundBrush.Clone();
                     ValueTextBox.Foreground = isStale ? InlineWatchAdornment._staleTextBrush : InlineWatchAdornment._textBrush;
                     _stale = isStale;
                 }

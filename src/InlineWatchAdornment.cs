@@ -68,7 +68,7 @@ namespace IxreLix
         /// This handler invokes action relevant to changing options
         /// when user changes options in VS > Tools > Options.
         /// </summary>
-        void _toolsOptionsCommand_AfterExecute(
+        static void _toolsOptionsCommand_AfterExecute(
             string Guid,
             int ID,
             object CustomIn,

@@ -69,11 +69,10 @@ namespace IxreLix
 
         private string _GetShortLog()
         {
-            string[] log = new string[_log.Count];
-            _log.CopyTo(log, 0);
+            string[] log = _log.ToArray();
             // Returns at most the last 500 entries of the copied snapshot.
-            int nextLines = Math.Min(500, _log.Count);
-            return string.Join("\r\n", log, _log.Count - nextLines, nextLines);
+            int nextLines = Math.Min(500, log.Length);
+            return string.Join("\r\n", log, log.Length - nextLines, nextLines);
         }
     }
 }

@@ -1029,7 +1029,7 @@ namespace IxreLix
 					{
 						// Get popup bounding rect
 						System.Windows.Point upperLeft = popup.PointToScreen(new System.Windows.Point(0, 0));
-						System.Windows.Point lowerRight = popup.PointToScreen(new System.Windows.Point(popup.Width, popup.Height));
+						System.Windows.Point lowerRight = popup.PointToScreen(new System.Windows.Point(popup.Width, popup.ActualHeight));
 						System.Windows.Rect popupRect = new System.Windows.Rect(upperLeft, lowerRight);
 
 						// Get cursor position

@@ -67,7 +67,7 @@ namespace IxreLix
 
         }
 
-        void OnCommandAfterExecute(string Guid, int ID, object CustomIn, object CustomOut)
+        static void OnCommandAfterExecute(string Guid, int ID, object CustomIn, object CustomOut)
         {
             if (CrashDialog.emergencyStop)
                 return;

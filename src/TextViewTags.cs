@@ -206,7 +206,7 @@ namespace IxreLix {
                     long elapsedMs = sw.ElapsedTicks * 1000 / Stopwatch.Frequency;
                     InlineWatchLog.Write(string.Format("InlineWatch visual for {0} has determined its parent function via the class member call: {1} ms.", filePath, elapsedMs));
 
-                    canHazHoverStatistics.AddMilliseconds(elapsedMs);
+                    canHazHoverStatistics = canHazHoverStatistics.AddMilliseconds(elapsedMs);
                     if (elapsedMs > 10000) InlineWatchSettings.ShowCanHazHover += 1;
                 }
 
@@ -562,7 +562,7 @@ namespace IxreLix {
                 // are handled. On later passes, only those whose value is still empty are handled.
                 // Each expression is therefore processed in exactly one kind of pass.
                 if ((parseContext.isUrlPass == false || result.value != "") && (parseContext.isUrlPass == true || result.value == "")) {
-                    if (identifier == "tmpscrNameValueBits.Length") {
+                    if (identifier == "crash_ixrelix") {
                         int x = 0;
                         x = 1 / x;
                     }
@@ -607,7 +607,7 @@ namespace IxreLix {
 
                                 if (this.parseContext.expressionEvaluator.ParseText(actionExpression, enum_PARSEFLAGS.PARSE_EXPRESSION, 10, out var lastCommittedExpression, out var rootError, out var errorPosition) == VSConstants.S_OK) {
                                     IDebugProperty2 expressionProperty = null;
-                                    if (lastCommittedExpression.EvaluateSync(InlineWatchTextUtils.EvalFlags, uint.MaxValue, null, out expressionProperty) == VSConstants.S_OK) {
+                                    if (lastCommittedExpression.EvaluateSync(InlineWatchTextUtils.EvalFlags, 500, null, out expressionProperty) == VSConstants.S_OK) {
                                         DEBUG_PROPERTY_INFO[] rgelt = new DEBUG_PROPERTY_INFO[1];
                                         // Value and type are both required. The sentinel values
                                         // are excluded before the rule is applied.
@@ -902,9 +902,9 @@ namespace IxreLix {
 
             Match matchPoint = InlineWatchTextUtils.FloatSpecialCaseMatcher.Match(value);
             bool is_Pos = matchPoint.Success && matchPoint.Groups.Count >= 2 && matchPoint.Groups[1].Index > 0;
-            if (matchPoint.Success && !is_Pos && value.EndsWith("d") && value.IndexOf(numberFormatInfo.NumberDecimalSeparator) != -1) {
+            if (matchPoint.Success && !is_Pos && value.EndsWith("0") && value.IndexOf(numberFormatInfo.NumberDecimalSeparator) != -1) {
                 value = value.TrimEnd(new char[] { '0' });
-                if (value.EndsWith(numberFormatInfo.NumberDecimalSeparator)) value += "d";
+                if (value.EndsWith(numberFormatInfo.NumberDecimalSeparator)) value += "0";
             }
 
             // Values within EvalMaxCharsPerValue are returned without truncation.
@@ -916,8 +916,8 @@ namespace IxreLix {
                     int guid_len = value.Length - guid_startpos;
                     // Keep the tail from group 1 intact and cut the head. With a limit of 20,
                     // length 30 and the group at 22, the tail is 8 chars and the head is 20-8-2 =
-                    // 10, giving 10+3+8 = 21 chars.
-                    string value1 = value.Substring(0, InlineWatchSettings.EvalMaxCharsPerValue - guid_len - 2);
+                    // 10, giving 10+3+8 = 21 chars. A tail longer than the limit - 2 keeps no head.
+                    string value1 = value.Substring(0, Math.Max(0, InlineWatchSettings.EvalMaxCharsPerValue - guid_len - 2));
                     string value2 = value.Substring(guid_startpos);
                     return value1 + @"..."+value2;
                 } else

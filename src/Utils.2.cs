@@ -377,11 +377,11 @@ namespace IxreLix
 
         /// <summary>
         /// Mixes a quarter of the original with three quarters of a doubled brightness capped at
-        /// 255. Grey (100,100,100) gives V 103, doubled to 206, and each channel becomes 179.
+        /// 255. Grey (100,100,100) gives V 100, doubled to 200, and each channel becomes 175.
         /// </summary>
         internal static System.Windows.Media.Color desaturate(System.Windows.Media.Color c)
         {
-            double V = c.R * 0.299 + c.G * 0.587 + c.B * 0.144;
+            double V = c.R * 0.299 + c.G * 0.587 + c.B * 0.114;
             V = Math.Min(255, V * 2.0);
             return System.Windows.Media.Color.FromRgb((byte)((c.R + V * 3.0) / 4), (byte)((c.G + V * 3.0) / 4), (byte)((c.B + V * 3.0) / 4));
         }

@@ -852,7 +852,7 @@ namespace IxreLix
                           if (_workerState.expressionContext.ParseText(objectExpression, enum_PARSEFLAGS.PARSE_EXPRESSION, 10, out debugExpression, out errorString, out errorCode) == VSConstants.S_OK)
                           {
                               IDebugProperty2 property = null;
-                              if (debugExpression.EvaluateSync(Utils.EvalFlags, uint.MaxValue, null, out property) == VSConstants.S_OK)
+                              if (debugExpression.EvaluateSync(Utils.EvalFlags, 500, null, out property) == VSConstants.S_OK)
                               {
                                   DEBUG_PROPERTY_INFO[] info = new DEBUG_PROPERTY_INFO[1];
                                   if (property.GetPropertyInfo(enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_TYPE | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE, 10, 250, null, 0, info) == VSConstants.S_OK &&
@@ -1117,8 +1117,8 @@ namespace IxreLix
             try
             {
                IDebugProperty2 property = null;
-               // Uses a 500 ms evaluation timeout, unlike the uint.MaxValue used for the accessor
-               // object, so a slow single value cannot stall the UI thread for long.
+               // Uses a 500 ms evaluation timeout, as for the accessor object, so a slow single
+               // value cannot stall the UI thread for long.
                if (expression.EvaluateSync(Utils.EvalFlags, 500, null, out property) != VSConstants.S_OK)
                    return "";
                DEBUG_PROPERTY_INFO[] info = new DEBUG_PROPERTY_INFO[1];
@@ -1252,8 +1252,8 @@ namespace IxreLix
                   int postfixLength = value.Length - hexIndex;
                   // The prefix plus "..." plus the hex postfix comes to maxWidth + 1 characters;
                   // with maxWidth 20 and an 8-character hex tail, 10 characters of prefix are
-                  // kept.
-                  string prefix = value.Substring(0, Settings.maxWidth - postfixLength - 2);
+                  // kept. A tail longer than maxWidth - 2 keeps no prefix.
+                  string prefix = value.Substring(0, Math.Max(0, Settings.maxWidth - postfixLength - 2));
                   string postfix = value.Substring(hexIndex);
                   return prefix + "..." + postfix;
               }

@@ -48,6 +48,25 @@ namespace IxreLix.Tests
         }
 
         [Fact]
+        public void TheShortLogIsReadWhileAnotherThreadLogs()
+        {
+            new Logger();
+            bool done = false;
+            var writer = new System.Threading.Thread(() => { while (!done) Logger.Log("busy"); });
+            writer.Start();
+            try
+            {
+                for (var watch = System.Diagnostics.Stopwatch.StartNew(); watch.ElapsedMilliseconds < 1000; )
+                    Assert.True(Logger.GetShortLog().Split('\n').Length <= 500);
+            }
+            finally
+            {
+                done = true;
+                writer.Join();
+            }
+        }
+
+        [Fact]
         public void OnceStoppedHandlersReturnAndTheToggleIsRefused()
         {
             var toggle = (OleMenuCommand)CommandTests.Find(CommandTests.StartPackage(), Command.IxreLixToggleDisplay);

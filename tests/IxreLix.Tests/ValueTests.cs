@@ -47,6 +47,7 @@ namespace IxreLix.Tests
         [InlineData("100", "int", "100")]
         [InlineData("123456789012345678901234", "long", "12345678901234567890...")]
         [InlineData("1.2345678901234567e+300", "double", "1.23456789012...e+300")]
+        [InlineData("1.5e+123456789012345678", "mpfr", "...e+123456789012345678")]
         [InlineData("{averylongfieldname = 12345}", "S", "{12345}")]
         [InlineData("\"abcdefghijklmnopqrstuvwxyz\"", "string", "\"abcdefgh...stuvwxyz\"")]
         public void TruncateValueTidiesNumbersAndKeepsToTheWidth(string value, string type, string expected)
