@@ -79,8 +79,7 @@ namespace IxreLix {
 				var backgroundColor = Color.FromArgb((int)(raw & 0x000000FF), (int)(raw & 0x0000FF00) >> 8, (int)(raw & 0x00FF0000) >> 16);
 				// The theme counts as dark only when all three channels are below 128. Any lookup
 				// failure falls through to false, which means a light theme.
-				bool darkMode = backgroundColor.R < 128 && backgroundColor.G < 128 && backgroundColor.B < 128;
-				return darkMode;
+				return backgroundColor.R < 128 && backgroundColor.G < 128 && backgroundColor.B < 128;
 			}
 			catch (Exception e) {
 				Logger.Log($"Couldn't find Window Text color '{e.ToString()}'");
@@ -219,7 +218,7 @@ namespace IxreLix {
 					}
 				} 
 			} catch (Exception ex) {
-				Logger.Log(String.Format($"GUID=>{riidEvent} for some reason; breaking on entering break mode"));
+				Logger.Log($"GUID=>{riidEvent} for some reason; breaking on entering break mode");
 				CrashDialog.ShowCrashDialog_NonFatal(ex);
 			}
 			finally {
@@ -295,14 +294,14 @@ namespace IxreLix {
 			// Depth is part of the source key, so recursive calls of the same function count as
 			// separate frames.
 			var depth = sf.Depth;
-			IDebuggerInternalAdapter asAdapter = VersionSpecificAdapterFactory.AdaptDebuggerInternal(this.debugger);
+			IDebuggerInternalAdapter debuggerInternal = VersionSpecificAdapterFactory.AdaptDebuggerInternal(this.debugger);
 
-			if (asAdapter.CurrentStackFrame == null) {
+			if (debuggerInternal.CurrentStackFrame == null) {
 				Logger.Log("bugger came from somewhere that isn't ready ahhhhhhhhhhhhhhhh");
 				return 0;
 			}
 			
-			var stackFrame = asAdapter.CurrentStackFrame;
+			var stackFrame = debuggerInternal.CurrentStackFrame;
 			
 			IDebugExpressionContext2 expressionContext;
 			var expressionResult = stackFrame.GetExpressionContext(out expressionContext);
@@ -362,14 +361,14 @@ namespace IxreLix {
 			
 			// Find tagger
 			IV15Tagger tagger = null;
-			string newTagSourceDetectString = null;
+			string sourceKey = null;
 			
 			if (pathname != null)
-				newTagSourceDetectString = this.MakeSourceKey(pathname, contextInfo[0].bstrFunction, (int)depth);
+				sourceKey = this.MakeSourceKey(pathname, contextInfo[0].bstrFunction, (int)depth);
 
 			// Tags in the previous file are cleared whenever the file, function or depth changes.
 			// Returning to the same key keeps them.
-			if (this.lastSourceKey != newTagSourceDetectString && this.lastPathname != null && this.taggers.TryGetValue(this.lastPathname.ToLower(), out tagger)) {
+			if (this.lastSourceKey != sourceKey && this.lastPathname != null && this.taggers.TryGetValue(this.lastPathname.ToLower(), out tagger)) {
 				tagger.RemoveAllTags(); // Remove previous source tags when moving to a new stack frame. Or, if returning to the same method, don't worry.
 			}
 
@@ -386,17 +385,17 @@ namespace IxreLix {
 					if (this.lastEventGuid == BreakModeExitEventGuid) {
 						tagger.OnExitBreakMode();
 					} else {
-						LocalVariable[] arguments = tagger.WantsLocals() ? this.GetLocals(stackFrame) : new LocalVariable[0];
+						LocalVariable[] locals = tagger.WantsLocals() ? this.GetLocals(stackFrame) : new LocalVariable[0];
 
 						tagger.OnExpressionsDirty(
-							textPositionBeg[0].dwLine, textPositionBeg[0].dwColumn, expressionContext, arguments);
+							textPositionBeg[0].dwLine, textPositionBeg[0].dwColumn, expressionContext, locals);
 					}
 				}
 			}
 
 			// Updated even when pathname is null, so the next frame does not clear tags in a file
 			// already left.
-			this.lastSourceKey = newTagSourceDetectString;
+			this.lastSourceKey = sourceKey;
 			this.lastPathname = pathname;
 			return 0;
 		}
@@ -404,51 +403,49 @@ namespace IxreLix {
 		private LocalVariable[] GetLocals(IDebugStackFrame2 stackFrame) {
 			uint fetched = 0;
 			
-			LocalVariable[] arguments;
+			LocalVariable[] locals;
 			
 			IEnumDebugPropertyInfo2 enumDebugPropertyInfo2;
 				
 			int hr = 0;
 			uint pceltFetched = 0;
-			var stackFrame2 = stackFrame;
 			var dwFields = enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_NAME
 				| enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_TYPE;
-			// The value is passed as the timeout argument of EnumProperties. Up to 1000 properties
-			// are requested.
-			int dwTimeout = 10;
+			// Values come in radix 10, and the debugger is given 1000 ms to enumerate them.
+			uint radix = 10;
 			var guidFilter = LocalsFilterGuid;
-			hr = stackFrame2.EnumProperties(dwFields, (uint)dwTimeout, ref guidFilter, 1000, out pceltFetched, out enumDebugPropertyInfo2);
+			hr = stackFrame.EnumProperties(dwFields, radix, ref guidFilter, 1000, out pceltFetched, out enumDebugPropertyInfo2);
 
-			if (hr != 0) {
+			if (hr != VSConstants.S_OK) {
 				Logger.Log(string.Format("Couldn't get enumerate locals {0}", hr));
 				return new LocalVariable[0];
 			}
 
 			uint numProperties;
-			if (enumDebugPropertyInfo2.GetCount(out numProperties) != 0) {
+			if (enumDebugPropertyInfo2.GetCount(out numProperties) != VSConstants.S_OK) {
 				Logger.Log("Couldn't enumdebugpropinfogetcount.");
 				return new LocalVariable[0];
 			}
 
 			// Sized from GetCount. Only the fetched entries are copied out, so if fewer come back
 			// the result is shorter.
-			var properties = new DEBUG_PROPERTY_INFO[(int) numProperties];
-			if (enumDebugPropertyInfo2.Next(numProperties, properties, out fetched) != 0) {
+			var properties = new DEBUG_PROPERTY_INFO[numProperties];
+			if (enumDebugPropertyInfo2.Next(numProperties, properties, out fetched) != VSConstants.S_OK) {
 				Logger.Log("Couldn't en enumdebughproppinfogetnext");
 				return new LocalVariable[0];
 			}
 			
-			arguments = new LocalVariable[fetched];
+			locals = new LocalVariable[fetched];
 			for (int i = 0; i < fetched; i++) {
 				var property = properties[i];
-				arguments[i] = new LocalVariable();
-				arguments[i].name = property.bstrName;
+				locals[i] = new LocalVariable();
+				locals[i].name = property.bstrName;
 				// Only the type name's suffix is checked: a type ending in "]" is an array. A null
 				// type name gives false.
-				arguments[i].isArray = property.bstrType != null && property.bstrType.EndsWith("]");
+				locals[i].isArray = property.bstrType != null && property.bstrType.EndsWith("]");
 			}
 
-			return arguments;
+			return locals;
 		}
 	}
 }

@@ -47,8 +47,7 @@ namespace IxreLix
 							return;
 						
 						try {
-							var cast = (OleMenuCommand)sender;
-							cast.Checked = Settings.isEnabled;
+							((OleMenuCommand)sender).Checked = Settings.isEnabled;
 						} catch (Exception ex) {
 							CrashDialog.ShowCrashDialog_NonFatal(ex);
 						}
