@@ -29,18 +29,18 @@ namespace IxreLix
 
         readonly IAdornmentLayer _layer;
         readonly IWpfTextView _view;
-        ValueTagger _settings;
+        ValueTagger _tagger;
 
 
         public static SolidColorBrush TextBrush;
         public static SolidColorBrush BackgroundBrush;
-        public static SolidColorBrush BundleBackgroundBrush;
-        public static SolidColorBrush BundleTextBrush;
-        public static SolidColorBrush HistoryBrush;
-        public static SolidColorBrush FreshBrush;
-        public static SolidColorBrush CalledBrush;
-        public static SolidColorBrush WatchLocalBrush;
-        public static SolidColorBrush WatchCallBrush;
+        public static SolidColorBrush NewValueBrush;
+        public static SolidColorBrush BorderBrush;
+        public static SolidColorBrush StaleTextBrush;
+        public static SolidColorBrush StaleBackgroundBrush;
+        public static SolidColorBrush StaleBorderBrush;
+        public static SolidColorBrush DesatBackgroundBrush;
+        public static SolidColorBrush DesatNewValueBrush;
 
         static CommandEvents _commandEvents;
 
@@ -99,36 +99,36 @@ namespace IxreLix
             {
                 TextBrush = new SolidColorBrush(Color.FromRgb(255, 255, 255));
                 BackgroundBrush = SystemParameters.HighContrast ? new SolidColorBrush(Color.FromRgb(32, 21, 00)) : new SolidColorBrush(Color.FromRgb(112, 80, 0));
-                BundleBackgroundBrush = new SolidColorBrush(Color.FromRgb(255, 192, 0));
-                BundleTextBrush = new SolidColorBrush(Color.FromRgb(208, 144, 64));
-                HistoryBrush = new SolidColorBrush(Color.FromRgb(128, 128, 192));
-                FreshBrush = new SolidColorBrush(Color.FromRgb(80, 64, 32));
-                CalledBrush = new SolidColorBrush(Color.FromRgb(160, 128, 96));
+                NewValueBrush = new SolidColorBrush(Color.FromRgb(255, 192, 0));
+                BorderBrush = new SolidColorBrush(Color.FromRgb(208, 144, 64));
+                StaleTextBrush = new SolidColorBrush(Color.FromRgb(128, 128, 192));
+                StaleBackgroundBrush = new SolidColorBrush(Color.FromRgb(80, 64, 32));
+                StaleBorderBrush = new SolidColorBrush(Color.FromRgb(160, 128, 96));
             }
             else
             {
                 TextBrush = SystemParameters.HighContrast ? new SolidColorBrush(Color.FromRgb(0, 0, 0)) : new SolidColorBrush(Color.FromRgb(32, 32, 128));
                 BackgroundBrush = new SolidColorBrush(Color.FromRgb(255, 255, 184));
-                BundleBackgroundBrush = new SolidColorBrush(Color.FromRgb(255, 192, 0));
-                BundleTextBrush = new SolidColorBrush(Color.FromRgb(224, 192, 0));
-                HistoryBrush = new SolidColorBrush(Color.FromRgb(64, 64, 128));
-                FreshBrush = new SolidColorBrush(Color.FromRgb(244, 244, 224));
-                CalledBrush = new SolidColorBrush(Color.FromRgb(208, 192, 128));
+                NewValueBrush = new SolidColorBrush(Color.FromRgb(255, 192, 0));
+                BorderBrush = new SolidColorBrush(Color.FromRgb(224, 192, 0));
+                StaleTextBrush = new SolidColorBrush(Color.FromRgb(64, 64, 128));
+                StaleBackgroundBrush = new SolidColorBrush(Color.FromRgb(244, 244, 224));
+                StaleBorderBrush = new SolidColorBrush(Color.FromRgb(208, 192, 128));
             }
             // Both watch brushes are derived from the brushes just chosen, so they must be
             // computed after them.
-            WatchLocalBrush = new SolidColorBrush(Utils.desaturate(BackgroundBrush.Color));
-            WatchCallBrush = new SolidColorBrush(Utils.desaturate(BundleBackgroundBrush.Color));
+            DesatBackgroundBrush = new SolidColorBrush(Utils.desaturate(BackgroundBrush.Color));
+            DesatNewValueBrush = new SolidColorBrush(Utils.desaturate(NewValueBrush.Color));
 
             // Frozen brushes can be shared by every view and cannot be changed through the
             // statics.
             TextBrush.Freeze();
             BackgroundBrush.Freeze();
-            BundleBackgroundBrush.Freeze();
-            BundleTextBrush.Freeze();
-            HistoryBrush.Freeze();
-            FreshBrush.Freeze();
-            CalledBrush.Freeze();
+            NewValueBrush.Freeze();
+            BorderBrush.Freeze();
+            StaleTextBrush.Freeze();
+            StaleBackgroundBrush.Freeze();
+            StaleBorderBrush.Freeze();
 
         }
 
@@ -156,16 +156,16 @@ namespace IxreLix
 
         void AddValueViewsFor(ITextViewLine line)
         {
-            var tags = line.GetAdornmentTags((object)ValueTagger.tagIdentity);
-            // Lines without value tags return before the settings lookup, so buffers with no
+            var tags = line.GetAdornmentTags(ValueTagger.tagIdentity);
+            // Lines without value tags return before the tagger lookup, so buffers with no
             // values never touch the property.
             if (tags.Count == 0)
                 return;
 
-            // Settings are fetched lazily from the buffer properties. GetProperty throws if the
+            // The tagger is fetched lazily from the buffer properties. GetProperty throws if the
             // key was never set.
-            if (_settings == null)
-                _settings = _view.TextBuffer.Properties.GetProperty<ValueTagger>("SolmeriaValueSettings");
+            if (_tagger == null)
+                _tagger = _view.TextBuffer.Properties.GetProperty<ValueTagger>("SolmeriaValueSettings");
 
             IWpfTextViewLineCollection textViewLines = _view.TextViewLines;
 
@@ -181,24 +181,24 @@ namespace IxreLix
                     Settings.valueShown = true;
 
 
-                    string curValue = tag._value;
+                    string value = tag._value;
 
                     // Background is a clone because the static brush is frozen and cannot be
                     // animated, while the clone can.
-                    Bubble valueTextView = new Bubble()
+                    Bubble bubble = new Bubble()
                     {
                         _payload = tag,
                         BorderThickness = new System.Windows.Thickness(1),
-                        Background = (SolidColorBrush)BackgroundBrush.Clone(),
-                        BorderBrush = (SolidColorBrush)BundleTextBrush,
+                        Background = BackgroundBrush.Clone(),
+                        BorderBrush = SolmeriaMargin.BorderBrush,
                         Padding = new System.Windows.Thickness(3, 0, 3, 0),
                         CornerRadius = new CornerRadius(7),
                         Opacity = SystemParameters.HighContrast ? 0.95D : 0.7,
                         Width = tag._width - 4
                     };
-                    valueTextView.Child = new TextBlock()
+                    bubble.Child = new TextBlock()
                     {
-                        Text = curValue,
+                        Text = value,
                         FontFamily = new System.Windows.Media.FontFamily("Courier New"),
                         FontSize = 12,
                         Foreground = TextBrush,
@@ -206,34 +206,34 @@ namespace IxreLix
                     };
 
 
-                    if (_settings.IsStale())
-                        valueTextView.MarkStale(true);
+                    if (_tagger.IsStale())
+                        bubble.MarkStale(true);
 
-                    TimeSpan? startTime = _settings.remainingAnimationTime(tag._identifier);
-                    if (startTime != null)
+                    TimeSpan? remainingTime = _tagger.remainingAnimationTime(tag._identifier);
+                    if (remainingTime != null)
                     {
                         var colorAnimation = new ColorAnimation
                         {
                             EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut },
-                            From = BundleBackgroundBrush.Color,
+                            From = NewValueBrush.Color,
                             To = BackgroundBrush.Color,
-                            Duration = new Duration(_settings._animationSpan),
-                            BeginTime = -(_settings._animationSpan - startTime)
+                            Duration = new Duration(_tagger._animationSpan),
+                            BeginTime = -(_tagger._animationSpan - remainingTime)
                         };
 
-                        valueTextView.Background.BeginAnimation(SolidColorBrush.ColorProperty, colorAnimation);
+                        bubble.Background.BeginAnimation(SolidColorBrush.ColorProperty, colorAnimation);
                     }
                     var markerBounds = geometry.Bounds;
                     // With a marker from 100 to 200 and a span length of 5, left is min(202, 150)
                     // = 150.
                     double left = Math.Min(markerBounds.Right + 2, markerBounds.Left + 10 * span.Length); //at most 10 chars to the right
                     double top = markerBounds.Top - 1;
-                    Canvas.SetLeft(valueTextView, left);
-                    Canvas.SetTop(valueTextView, top);
-                    Logger.Log(string.Format("Add {0} to {1} {2}", curValue, left, top));
+                    Canvas.SetLeft(bubble, left);
+                    Canvas.SetTop(bubble, top);
+                    Logger.Log(string.Format("Add {0} to {1} {2}", value, left, top));
                     // The adornment is tied to the span, so the editor removes it when that text
                     // changes or leaves the view.
-                    _layer.AddAdornment(span, null, valueTextView);
+                    _layer.AddAdornment(span, null, bubble);
 
                 }
             }
