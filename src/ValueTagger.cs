@@ -303,7 +303,7 @@ namespace IxreLix
               }
 
               stopwatch.Stop();
-              long milliseconds = (long)(stopwatch.ElapsedTicks * 1000L / Stopwatch.Frequency);
+              long milliseconds = stopwatch.ElapsedTicks * 1000L / Stopwatch.Frequency;
               Logger.Log(string.Format("CodeDOM lookup for {0} took {1}ms\n", _sourcePathname, milliseconds));
               // CodeDOM time is added to the creation time so that it does not eat into the
               // 20-second window for classification to be ready.
@@ -827,19 +827,19 @@ namespace IxreLix
               string stepExpression = expression;
               if (expression.EndsWith("()"))
               {
-                  int ridiculousIndex = expression.Length - 3;
+                  int index = expression.Length - 3;
                   // Scans backwards from the character before "()" over identifier characters to
                   // find where the method name starts. For "a.b()", method is "b" and
                   // methodBeginIndex is 2.
-                  while (ridiculousIndex >= 0 && (expression[ridiculousIndex] == '_' || char.IsLetterOrDigit(expression[ridiculousIndex])))
-                      ridiculousIndex --;
-                  int methodBeginIndex = ridiculousIndex + 1;
-                  string method = expression.Substring(methodBeginIndex, expression.Length - ridiculousIndex - 3);
+                  while (index >= 0 && (expression[index] == '_' || char.IsLetterOrDigit(expression[index])))
+                      index --;
+                  int methodBeginIndex = index + 1;
+                  string method = expression.Substring(methodBeginIndex, expression.Length - index - 3);
                   if (Settings.HaveAccessorRuleFor(method))
                   {
-                      while (ridiculousIndex >= 0 && (expression[ridiculousIndex] == '.' || expression[ridiculousIndex] == '-' || expression[ridiculousIndex] == '>'))
-                          ridiculousIndex --;
-                      int accessorBeginIndex = ridiculousIndex + 1;
+                      while (index >= 0 && (expression[index] == '.' || expression[index] == '-' || expression[index] == '>'))
+                          index --;
+                      int accessorBeginIndex = index + 1;
                       string accessor = expression.Substring(accessorBeginIndex, methodBeginIndex - accessorBeginIndex);
                       // A rule only applies to a plain member call such as "obj.method()" or
                       // "p->method()"; any other separator leaves value null.
@@ -869,7 +869,7 @@ namespace IxreLix
                   {
                       // Method calls are only shown through accessor rules; without a rule result
                       // the call is never evaluated, which avoids running code with side effects.
-                      continue; // Method calls are only shown through accessor rules.
+                      continue;
                   }
               }
 
@@ -934,7 +934,7 @@ namespace IxreLix
                       int startLoc = line.Start.Position;
                       // The whole line is re-tagged, so if one adornment is dirty then all
                       // adornments on the line are updated.
-                      int endLoc = line.End.Position; // The whole line is re-tagged, so if one adornment is dirty then all adornments on the line are updated.
+                      int endLoc = line.End.Position;
                       SnapshotSpan snapshotSpan = new SnapshotSpan(snapshot, startLoc, endLoc - startLoc);
                       Logger.Log(string.Format("Firing TagsChanged for line {0}.\n", lineNumber));
                       tagsChanged(this, new SnapshotSpanEventArgs(snapshotSpan));
@@ -948,7 +948,7 @@ namespace IxreLix
 
       private Utils.RuleResult RenderByFormatRuleNonBlank(string objectExpression, string accessor, DEBUG_PROPERTY_INFO[] info, ref string value, ref string fullValue)
       {
-            Utils.RuleResult ruleResult = Utils.RenderByFormatRule(objectExpression, info[0].bstrType, accessor, _workerState.expressionContext, ref value, /* isObject = */ true, ref fullValue);
+            Utils.RuleResult ruleResult = Utils.RenderByFormatRule(objectExpression, info[0].bstrType, accessor, _workerState.expressionContext, ref value, /* wantFullValue = */ true, ref fullValue);
             if (ruleResult == Utils.RuleResult.RuleFound)
             {
             // A format rule that produced an empty value still shows something.

@@ -106,7 +106,7 @@ namespace IxreLix
 		/// Computed once from the main window when the type is first used, so a later DPI change is
 		/// not reflected.
 		/// </summary>
-		static Matrix m = System.Windows.PresentationSource.FromVisual(Application.Current.MainWindow).CompositionTarget.TransformToDevice;
+		static Matrix transformToDevice = System.Windows.PresentationSource.FromVisual(Application.Current.MainWindow).CompositionTarget.TransformToDevice;
 		static Font font = new Font("Calibri", 12f); // Chosen for decent width-predictibility: used to be TraditionalArabic, but that's so small that even small differences from the real font instance can be lead to bad estimates
 
 		public string _identifier;
@@ -130,13 +130,13 @@ namespace IxreLix
 			string padded_value = "_" + value.Replace("&", "&&") + "_"; // More padding, in case I got my calc wrong, plus need to allow for the definitely-wrong fudge I do to make stuff look nice (with an underscore it will always be slightly over-sized)
 			int fudge = System.Windows.Forms.TextRenderer.MeasureText("__", font).Width; // There's not actually enough padding in the above!
 			_width = System.Windows.Forms.TextRenderer.MeasureText(padded_value, font).Width - fudge;
-			double scale = m.M11;
+			double scale = transformToDevice.M11;
 			// M11 is the device-pixel scale, e.g. 1.5 at 144 DPI. Dividing converts measured
 			// pixels back to device-independent units.
 			_width = (int) (_width / scale);
 			_width += 15;
 			// For example, 85 units after the +15 padding become 76.
-			_width = (int) (((float) _width) * 0.9); // I was getting WAY too much spacing!
+			_width = (int) (_width * 0.9); // I was getting WAY too much spacing!
 			// Each trailing space is counted as 6 units, so 4 spaces give 24.
 			_whitespace_width = num_trailing_spaces * 6; // magic SpaceWidth, measured empirically - ASSUMES Consolas (hard-coded in package element)
 		}
