@@ -133,11 +133,11 @@ namespace IxreLix
 				_overhang = 0;
 			}
 
-			string _string = string.Join("", _tokens.ToArray(), 0, _validLength);
+			string expression = string.Join("", _tokens.ToArray(), 0, _validLength);
 			backtrack = _tokens.Count - _validLength;
 			overhang = _overhang;
 			Reset();
-			return _string;
+			return expression;
 		}
 
 		/// <summary>

@@ -71,8 +71,7 @@ namespace IxreLix
                     // wait on the UI thread without deadlocking it.
                     ThreadHelper.JoinableTaskFactory.Run(async () =>
                     {
-                        SyntaxNode _root = await document.GetSyntaxRootAsync();
-                        root = _root;
+                        root = await document.GetSyntaxRootAsync();
                     
                         await Task.Run(async () =>
                         {
@@ -98,10 +97,10 @@ namespace IxreLix
 
                             if (contentType == "CSharp")
                             {
-                                CSharpSyntaxKind superToken = (CSharpSyntaxKind)token.RawKind;
+                                CSharpSyntaxKind kind = (CSharpSyntaxKind)token.RawKind;
                                 if (!cSharpTokenNames.TryGetValue(token.RawKind, out string syntaxName))
                                 {
-                                    syntaxName = Enum.GetName(typeof(CSharpSyntaxKind), superToken);
+                                    syntaxName = Enum.GetName(typeof(CSharpSyntaxKind), kind);
                                     cSharpTokenNames.Add(token.RawKind, syntaxName);
                                 }
 
@@ -110,9 +109,9 @@ namespace IxreLix
                                 // operators.
                                 if (syntaxName.StartsWith("Identifier"))
                                     parsed.className = "identifier";
-                                else if (syntaxName.EndsWith("Token") && superToken <= CSharpSyntaxKind.QuestionQuestionEqualsToken)
+                                else if (syntaxName.EndsWith("Token") && kind <= CSharpSyntaxKind.QuestionQuestionEqualsToken)
                                     parsed.className = "operator";
-                                else if (superToken == CSharpSyntaxKind.NumericLiteralToken)
+                                else if (kind == CSharpSyntaxKind.NumericLiteralToken)
                                     parsed.className = "number";
                                 else if (syntaxName.EndsWith("Keyword"))
                                     parsed.className = "keyword";
@@ -121,18 +120,18 @@ namespace IxreLix
                             }
                             else if (contentType == "Basic")
                             {
-                                VBSyntaxKind superToken = (VBSyntaxKind)token.RawKind;
+                                VBSyntaxKind kind = (VBSyntaxKind)token.RawKind;
                                 if (!cSharpTokenNames.TryGetValue(token.RawKind, out string syntaxName))
                                 {
-                                    syntaxName = Enum.GetName(typeof(VBSyntaxKind), superToken);
+                                    syntaxName = Enum.GetName(typeof(VBSyntaxKind), kind);
                                     cSharpTokenNames.Add(token.RawKind, syntaxName);
                                 }
 
-                                if (superToken == VBSyntaxKind.IdentifierToken || superToken == VBSyntaxKind.IdentifierName)
+                                if (kind == VBSyntaxKind.IdentifierToken || kind == VBSyntaxKind.IdentifierName)
                                     parsed.className = "identifier";
-                                else if (syntaxName.EndsWith("Token") && superToken <= LastBasicOperatorKind)
+                                else if (syntaxName.EndsWith("Token") && kind <= LastBasicOperatorKind)
                                     parsed.className = "operator";
-                                else if (superToken == VBSyntaxKind.IntegerLiteralToken || superToken == VBSyntaxKind.FloatingLiteralToken || superToken == VBSyntaxKind.DecimalLiteralToken)
+                                else if (kind == VBSyntaxKind.IntegerLiteralToken || kind == VBSyntaxKind.FloatingLiteralToken || kind == VBSyntaxKind.DecimalLiteralToken)
                                     parsed.className = "number";
                                 else if (syntaxName.EndsWith("Keyword"))
                                     parsed.className = "keyword";

@@ -51,11 +51,11 @@ namespace IxreLix
                 // User substitutions are applied first, then fixed removals of these qualifiers. A
                 // pair whose first entry is empty is skipped.
                 var replacements = Settings.GetRuleList(Settings.substitutions, 2, 0);
-                replacements.Add(new List<string>(new List<string> { "const", "" }));
-                replacements.Add(new List<string>(new List<string> { "final", "" }));
-                replacements.Add(new List<string>(new List<string> { "override", "" }));
-                replacements.Add(new List<string>(new List<string> { "throw()", "" }));
-                replacements.Add(new List<string>(new List<string> { "throw ()", "" }));
+                replacements.Add(new List<string> { "const", "" });
+                replacements.Add(new List<string> { "final", "" });
+                replacements.Add(new List<string> { "override", "" });
+                replacements.Add(new List<string> { "throw()", "" });
+                replacements.Add(new List<string> { "throw ()", "" });
 
                 foreach (List<string> substitution in replacements)
                 {
