@@ -410,13 +410,13 @@ namespace IxreLix
                     typeName = typeName.Trim('*', ' ');
 
                     var match = Utils.leadingPointerRegex.Match(valueStr);
-                    string guid = "";
+                    string address = "";
                     if (match.Success)
                     {
-                        guid = match.Groups[1].Value;
+                        address = match.Groups[1].Value;
                         // The matched prefix is cut off by its length, so the number that follows
                         // can be parsed.
-                        valueStr = valueStr.Substring(guid.Length).Trim();
+                        valueStr = valueStr.Substring(address.Length).Trim();
                     }
                     if (value.StartsWith(Licensing.zz1af4zz("dA..")) && value.EndsWith(Licensing.zz1af4zz("dg..")))
                         valueStr = valueStr.TrimStart('{', ' ').TrimEnd('}', ' ');
@@ -482,8 +482,8 @@ namespace IxreLix
                 // Values over 200 characters widen an unpinned popup from 250 to 400.
                 if (origFullValue.Length > 200)
                     popup.Width = 400;
-                var work = System.Windows.SystemParameters.VirtualScreenLeft + System.Windows.SystemParameters.VirtualScreenWidth;
-                var workBottom = System.Windows.SystemParameters.VirtualScreenTop + System.Windows.SystemParameters.VirtualScreenHeight;
+                var screenRight = System.Windows.SystemParameters.VirtualScreenLeft + System.Windows.SystemParameters.VirtualScreenWidth;
+                var screenBottom = System.Windows.SystemParameters.VirtualScreenTop + System.Windows.SystemParameters.VirtualScreenHeight;
                 // Layout is forced first so that Measure reflects the new text at the current
                 // width.
                 popup.UpdateLayout();
@@ -499,8 +499,8 @@ namespace IxreLix
                 }
                 // The popup is clamped to the virtual screen: 5 units clear of the right edge,
                 // with 75 units left below the measured text height for the title bar and border.
-                popup.Left = Math.Min(popup.Left, work - popup.Width - 5);
-                popup.Top = Math.Min(popup.Top, workBottom - desiredSize.Height - 75);
+                popup.Left = Math.Min(popup.Left, screenRight - popup.Width - 5);
+                popup.Top = Math.Min(popup.Top, screenBottom - desiredSize.Height - 75);
             }
         }
 
@@ -772,7 +772,7 @@ namespace IxreLix
             {
                 Settings.Load();
                 Dictionary<string, PinnedPopup> popupSettings;
-                ValueAndType status;
+                ValueAndType valueAndType;
                 PinnedPopup pinnedPopup;
                 // When a stored pin exists, it is moved to the new key. The old key is removed
                 // before the new one is set, so renaming to the same text keeps a single entry.
@@ -791,9 +791,9 @@ namespace IxreLix
                 ValueTextBox.Text = Licensing.zz1af4zz("IW5nWm9aYmVa W2Ve Ig..");
                 // A cached value is shown at once. Otherwise the placeholder stays until
                 // FireFakeStatementChangedEvent brings new values.
-                if (DebuggerIntellisenseBubbles.Instance.WatchableExpressionValues.TryGetValue(newIdentifier, out status))
+                if (DebuggerIntellisenseBubbles.Instance.WatchableExpressionValues.TryGetValue(newIdentifier, out valueAndType))
                 {
-                    DebuggerIntellisenseBubbles.Instance.SetPopupValue(this, status, PopupDPI.AlreadyDPIAdjusted);
+                    DebuggerIntellisenseBubbles.Instance.SetPopupValue(this, valueAndType, PopupDPI.AlreadyDPIAdjusted);
                     return;
                 }
                 PackageImpl.Instance.FireFakeStatementChangedEvent();

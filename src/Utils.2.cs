@@ -1,5 +1,6 @@
 using EnvDTE;
 using EnvDTE80;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Debugger.Interop;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
@@ -299,17 +300,17 @@ namespace IxreLix
         {
             // Parses in radix 10. A nonzero return, such as a syntax error, gives false.
             int ret = expressionContext.ParseText(expression, enum_PARSEFLAGS.PARSE_EXPRESSION, 10, out IDebugExpression2 debugExpression, out string errorMesg, out uint charErrorIndex);
-            if (ret == 0)
+            if (ret == VSConstants.S_OK)
             {
                 debugProperty = null;
                 // A synchronous evaluation with a 500 ms timeout.
-                if (debugExpression.EvaluateSync(EvalFlags, 500, null, out debugProperty) == 0)
+                if (debugExpression.EvaluateSync(EvalFlags, 500, null, out debugProperty) == VSConstants.S_OK)
                 {
                     info = new DEBUG_PROPERTY_INFO[1];
                     if (debugProperty.GetPropertyInfo(enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE_AUTOEXPAND
                         | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_ATTRIB
                         | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_VALUE
-                        | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_TYPE, 10, 250, null, 0, info) == 0)
+                        | enum_DEBUGPROP_INFO_FLAGS.DEBUGPROP_INFO_TYPE, 10, 250, null, 0, info) == VSConstants.S_OK)
                     {
                         // Gives true only when a non-empty value text came back. debugProperty and
                         // info may already be replaced even when the result is false.
@@ -330,12 +331,12 @@ namespace IxreLix
                 var prop3 = debugProperty as IDebugProperty3;
                 if (prop3 != null)
                 {
-                    if (prop3.GetStringCharLength(out uint charLength) == 0)
+                    if (prop3.GetStringCharLength(out uint charLength) == VSConstants.S_OK)
                     {
                         ushort[] stringChars = new ushort[charLength];
                         uint pceltFetched = 0;
 
-                        if (prop3.GetStringChars(charLength, stringChars, out pceltFetched) == 0)
+                        if (prop3.GetStringChars(charLength, stringChars, out pceltFetched) == VSConstants.S_OK)
                         {
                             string pre = "";
                             // For pointers, the leading address ("0x... ") from the displayed

@@ -324,13 +324,13 @@ namespace IxreLix
                 if (!doneLateInit)
                 {
                     // This must be first, because it is fundamental.
-                    if (_QFSCETimer == null)
+                    if (_fakeStatementChangedTimer == null)
                     {
                         Logger.Log("LateInit inner: creating QFSCE timer.");
-                        _QFSCETimer = new System.Windows.Forms.Timer();
-                        _QFSCETimer.Interval = 100;        // Should override this.
-                        _QFSCETimer.Enabled = false;
-                        _QFSCETimer.Tick += new EventHandler(_QFSCETimer_Tick);
+                        _fakeStatementChangedTimer = new System.Windows.Forms.Timer();
+                        _fakeStatementChangedTimer.Interval = 100;        // Should override this.
+                        _fakeStatementChangedTimer.Enabled = false;
+                        _fakeStatementChangedTimer.Tick += new EventHandler(_fakeStatementChangedTimer_Tick);
                     }
 
                     _dte = Package.GetGlobalService(typeof(SDTE)) as EnvDTE80.DTE2;
@@ -546,14 +546,14 @@ namespace IxreLix
         /// </summary>
         internal void QueueFakeStatementChangedEvent(int ms)
         {
-            if (_QFSCETimer != null)
+            if (_fakeStatementChangedTimer != null)
             {
-                _QFSCETimer.Interval = ms;
-                _QFSCETimer.Enabled = true;
+                _fakeStatementChangedTimer.Interval = ms;
+                _fakeStatementChangedTimer.Enabled = true;
             }
         }
 
-        private void _QFSCETimer_Tick(object sender, EventArgs e)
+        private void _fakeStatementChangedTimer_Tick(object sender, EventArgs e)
         {
             if (CrashDialog.emergencyStop)
             {
@@ -566,14 +566,14 @@ namespace IxreLix
                     LateInit();
                     if (doneLateInit)
                     {
-                        _QFSCETimer.Enabled = false;
+                        _fakeStatementChangedTimer.Enabled = false;
                     }
                 }
                 else
                 {
                     // The timer is turned off before firing, so the refresh runs only once per
                     // queue call.
-                    _QFSCETimer.Enabled = false;
+                    _fakeStatementChangedTimer.Enabled = false;
                     FireFakeStatementChangedEvent();
                 }
             }
@@ -791,7 +791,7 @@ namespace IxreLix
         }
 
         private System.Windows.Forms.Timer _lateInitTimer;
-        private System.Windows.Forms.Timer _QFSCETimer;
+        private System.Windows.Forms.Timer _fakeStatementChangedTimer;
         private EnvDTE80.DTE2 _dte;
         private IVsDebugger _debugService;
         private EnvDTE.SolutionEvents _solutionEvents;

@@ -10,9 +10,9 @@ namespace IxreLix
 	internal class ValueTagBorder : Border {
 		public ValueTagPayload payload;
 		
-		/// <example>
+		/// <summary>
 		/// Whether it was drawn highlighted (stale due to real watch updates).
-		/// </example>
+		/// </summary>
 		private bool drawnStale;
 
 		private bool mouseDown;
