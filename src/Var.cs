@@ -102,8 +102,8 @@ namespace IxreLix
 					save.formats = formats;
 					
 					// main event: do the serialization
-					XmlSerializer X = new XmlSerializer(typeof(_Settings));
-					X.Serialize(writer, save);
+					XmlSerializer serializer = new XmlSerializer(typeof(_Settings));
+					serializer.Serialize(writer, save);
 					
 					// close the file
 					writer.Close();
@@ -236,7 +236,7 @@ namespace IxreLix
 
 
 		// ********** SUBSTITUTIONS **********
-		public static void setProjectMode(bool isEnabled)
+		public static void setEnabled(bool isEnabled)
 		{
 			if (Var.isEnabled != isEnabled)
 			{
@@ -253,9 +253,9 @@ namespace IxreLix
 		{
 			List<List<string>> ret = new List<List<string>>();
 			
-			foreach (List<string> arry in setting)
-				if (arry.Count >= length && arry.Count <= length + optional)
-					ret.Add(arry);
+			foreach (List<string> rule in setting)
+				if (rule.Count >= length && rule.Count <= length + optional)
+					ret.Add(rule);
 			
 			return ret;
 		}
@@ -280,10 +280,10 @@ namespace IxreLix
 		// ********** LOOK UP (ACCESSOR) **********
 		public static string lookupAsAccessor(string type, string accessor)
 		{
-			string rec;
+			string value;
 			
 			// exact match first
-			if (!accessorMap.TryGetValue(type + DisplayTools.BuildKey("Mw..") + accessor, out rec))
+			if (!accessorMap.TryGetValue(type + DisplayTools.BuildKey("Mw..") + accessor, out value))
 			{
 				// angle bracket children types of generics might not show up in the map, so let's try the parent
 				int pos = type.IndexOf('<');
@@ -291,12 +291,12 @@ namespace IxreLix
 				// an empty parent name.
 				if (pos > 0)
 				{
-					string ParentType = type.Substring(0, pos);
-					accessorMap.TryGetValue(ParentType + DisplayTools.BuildKey("Mw..") + accessor, out rec);
+					string parentType = type.Substring(0, pos);
+					accessorMap.TryGetValue(parentType + DisplayTools.BuildKey("Mw..") + accessor, out value);
 				}
 			}
 			
-			return rec;
+			return value;
 		}
 		
 
@@ -316,12 +316,12 @@ namespace IxreLix
 			
 			// Only rows of exactly 3 items count: type, accessor name and format. The row's format
 			// string is replaced in place, so the saved list also holds the upgraded text.
-			foreach (List<string> arry in filterSubsetMappings(accessors, 3, 0))
+			foreach (List<string> rule in filterSubsetMappings(accessors, 3, 0))
 			{
-				arry[2] = processAccessorFormatString( arry[2] );		// wrap text if not wrapped
+				rule[2] = processAccessorFormatString( rule[2] );		// wrap text if not wrapped
 				
-				accessorMap[arry[0] + DisplayTools.BuildKey("Mw..") + arry[1]] = arry[2];
-				accessorIndex.Add(arry[1]);
+				accessorMap[rule[0] + DisplayTools.BuildKey("Mw..") + rule[1]] = rule[2];
+				accessorIndex.Add(rule[1]);
 			}
 			
 			// Set after the loop so each stored format is wrapped at most once.
@@ -342,21 +342,21 @@ namespace IxreLix
 		// ********** LOOK UP (VALUE) **********
 		public static string lookupFormat(string type, bool isFullValue)
 		{			
-			string rec;
-			Dictionary<string, string> get = (isFullValue ? settableFormatFullValueTypeMap : settableFormatTypeMap);
+			string value;
+			Dictionary<string, string> map = (isFullValue ? settableFormatFullValueTypeMap : settableFormatTypeMap);
 			
-			if (!get.TryGetValue(type, out rec))
+			if (!map.TryGetValue(type, out value))
 			{
 				// angle bracket children types of generics might not show up in the map, so let's try the parent
 				int pos = type.IndexOf('<');
 				if (pos > 0)
 				{
-					string ParentType = type.Substring(0, pos);
-					get.TryGetValue(ParentType, out rec);
+					string parentType = type.Substring(0, pos);
+					map.TryGetValue(parentType, out value);
 				}
 			}
 			
-			return rec;
+			return value;
 		}
 		
 		
@@ -368,19 +368,19 @@ namespace IxreLix
 			
 			// Rows of 1 to 3 items. A one-item row gains an empty format in place, so it maps the
 			// type to "".
-			foreach (List<string> subarry in filterSubsetMappings(formats, 1, 2))
+			foreach (List<string> rule in filterSubsetMappings(formats, 1, 2))
 			{
-				string type = subarry[0].Replace(DisplayTools.BuildKey("G Q.."), "");
+				string type = rule[0].Replace(DisplayTools.BuildKey("G Q.."), "");
 				
-				if (subarry.Count == 1)
-					subarry.Add("");
+				if (rule.Count == 1)
+					rule.Add("");
 				else
-					subarry[1] = processFormatFormatString( subarry[1] );
+					rule[1] = processFormatFormatString( rule[1] );
 				
-				settableFormatTypeMap[type] = subarry[1];
+				settableFormatTypeMap[type] = rule[1];
 				
-				if (subarry.Count >= 3)
-					settableFormatFullValueTypeMap[type] = subarry[2];
+				if (rule.Count >= 3)
+					settableFormatFullValueTypeMap[type] = rule[2];
 			}
 			
 			// Set after the loop so the older format rewrites are applied only once per stored
@@ -472,7 +472,7 @@ namespace IxreLix
 			upgradeRegex3		= new Regex(DisplayTools.BuildKey("I Tg1GlVV InY."));
 		}
 		// creates an empty popup dictionary for a scope
-		public static Dictionary<string, PinnedPopup> ctor_dictstring(string unusedKey)
+		public static Dictionary<string, PinnedPopup> pinnedPopupDictionaryFactory(string unusedKey)
 		{
 			return new Dictionary<string, PinnedPopup>();
 		}
