@@ -71,7 +71,7 @@ namespace IxreLix {
 				// Someone in the above article mentioned COLORTABLE_WINDOW_WINDOW
 				// Someone elsewhere mentioned Window Background and Window Text
 				// Experimenting in VS2019 in 2019Dec, the one that was valid was Window Text
-				var raw = (uint)((EnvDTE.FontsAndColorsItems)this.dte.Properties["FontsAndColors", "Text Editor"]
+				var raw = ((EnvDTE.FontsAndColorsItems)this.dte.Properties["FontsAndColors", "Text Editor"]
 					.Item("Window Text").Object).Item("Background").
 					Background;
 				// The stored colour is laid out as 0x00BBGGRR, with red in the low byte. For

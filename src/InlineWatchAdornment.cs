@@ -60,7 +60,7 @@ namespace IxreLix
             {
                 // Kept in a static field because EnvDTE event objects stop raising events once
                 // nothing references them.
-                _toolsOptionsCommand = Utils.GetDTE().Events.CommandEvents["{5EFC7975-14BC-11CF-9B2B-00AA00573819}", 264] as CommandEvents;
+                _toolsOptionsCommand = Utils.GetDTE().Events.CommandEvents["{5EFC7975-14BC-11CF-9B2B-00AA00573819}", 264];
                 _toolsOptionsCommand.AfterExecute += _toolsOptionsCommand_AfterExecute;
             }
         }
@@ -233,7 +233,7 @@ namespace IxreLix
 							EasingFunction = easing,
 							From = _newValueBrush.Color,
 							To = _backgroundBrush.Color,
-                            BeginTime = -(_tagger._animationSpan - (TimeSpan)remainingTime),
+                            BeginTime = -(_tagger._animationSpan - remainingTime),
                             Duration = _tagger._animationSpan,
 						};
 						bubble.Background.BeginAnimation(SolidColorBrush.ColorProperty, animation);

@@ -282,7 +282,7 @@ namespace IxreLix
             {
                 // The colour value holds red in the low byte, then green, then blue, so the
                 // channels are unpacked from the low byte up.
-                uint argb = (uint)(_dte.Properties["FontsAndColors", "TextEditor"].Item("FontsAndColorsItems").Object as FontsAndColorsItems).Item("Plain Text").Background;
+                uint argb = (_dte.Properties["FontsAndColors", "TextEditor"].Item("FontsAndColorsItems").Object as FontsAndColorsItems).Item("Plain Text").Background;
                 System.Drawing.Color color = System.Drawing.Color.FromArgb((int)(argb & 0x000000FF),
                                                         (int)(argb & 0x0000FF00) >> 8,
                                                         (int)(argb & 0x00FF0000) >> 16);
